@@ -100,7 +100,7 @@ public class APIHandler : MonoBehaviour
     private bool isLoginRequestInProgress = false;
     IEnumerator GetSchool()
     {
-        string url = $"{Server.baseEndPoint}schools";
+        string url = $"{Service.baseUri}schools";
         Debug.Log("get class url = " + url);
         UnityWebRequest request = UnityWebRequest.Get(url);
         yield return request.SendWebRequest();
@@ -184,7 +184,7 @@ public class APIHandler : MonoBehaviour
     public Transform parents;
     IEnumerator GetClass(System.Action onComplete)
     {
-        string url = $"{Server.baseEndPoint}lectures/teacher/classes?user_id={loginResponse.user.id}&t={System.DateTime.UtcNow.Ticks}";
+        string url = $"{Service.baseUri}lectures/teacher/classes?user_id={loginResponse.user.id}&t={System.DateTime.UtcNow.Ticks}";
         Debug.Log($"Requesting classes from: {url}");
         UnityWebRequest request = UnityWebRequest.Get(url);
         request.SetRequestHeader("Content-Type", "application/json");
@@ -532,7 +532,7 @@ public class APIHandler : MonoBehaviour
                 PlayerPrefs.DeleteKey("RememberedPassword");
                 PlayerPrefs.DeleteKey("RememberMeFlag");
             }
-            string url = Server.baseEndPoint + "login";
+            string url = Service.baseUri + "login";
 
             Debug.Log("url is" + url);
             LoginUserForceFully loginObj = new LoginUserForceFully(email, password,true);
@@ -604,7 +604,7 @@ public class APIHandler : MonoBehaviour
                 PlayerPrefs.DeleteKey("RememberedPassword");
                 PlayerPrefs.DeleteKey("RememberMeFlag");
             }
-            string url = Server.baseEndPoint + "login";
+            string url = Service.baseUri + "login";
 
             Debug.Log("url is" + url);
             LoginUser loginObj = new LoginUser(email, password);
@@ -667,7 +667,7 @@ public class APIHandler : MonoBehaviour
 
     public IEnumerator Logout()
     {
-        string url = Server.baseEndPoint + "logout";
+        string url = Service.baseUri + "logout";
         using (UnityWebRequest request = new UnityWebRequest(url, "POST"))
         {
             Debug.Log("logout call");
@@ -792,7 +792,7 @@ public class APIHandler : MonoBehaviour
         }
 
         Debug.Log("[Auth] SilentReLogin: Attempting silent re-authentication...");
-        string apiUrl = Server.baseEndPoint + "login";
+        string apiUrl = Service.baseUri + "login";
         LoginUser loginObj = new LoginUser(email, password);
         string json = loginObj.ToJson();
 
@@ -898,7 +898,7 @@ public class APIHandler : MonoBehaviour
         {
             LogMessage("please enter your enroll ment No!");
         }
-        else if (string.IsNullOrEmpty(schoolCode.captionText.text) || schoolCode.captionText.text.Contains("Select School Code"))
+        else if (string.IsNullOrEmpty(schoolCode.captionText.text) || schoolCode.captionText.text.Contains("Vælg skolekode"))
         {
             LogMessage("please select your school code!");
         }
@@ -911,7 +911,7 @@ public class APIHandler : MonoBehaviour
 
 
             
-            string url = Server.baseEndPoint + "register";
+            string url = Service.baseUri + "register";
             Debug.Log("url is" + url);
             using (UnityWebRequest request = new UnityWebRequest(url, "POST"))
             {
@@ -964,7 +964,7 @@ public class APIHandler : MonoBehaviour
         {
             LogMessage("Bekræftelsesadgangskoden matcher ikke!");
         }
-        else if (string.IsNullOrEmpty(teacherschoolCode.captionText.text) || teacherschoolCode.captionText.text.Contains("Select School Code"))
+        else if (string.IsNullOrEmpty(teacherschoolCode.captionText.text) || teacherschoolCode.captionText.text.Contains("Vælg skolekode"))
         {
             LogMessage("please select  your school code");
         }
@@ -982,7 +982,7 @@ public class APIHandler : MonoBehaviour
 
 
             
-            string url = Server.baseEndPoint + "register";
+            string url = Service.baseUri + "register";
             Debug.Log("url is" + url);
             using (UnityWebRequest request = new UnityWebRequest(url, "POST"))
             {
@@ -1040,7 +1040,7 @@ public class APIHandler : MonoBehaviour
 
 
             
-            string url = Server.baseEndPoint + "forget-password";
+            string url = Service.baseUri + "forget-password";
 
            
             Debug.Log("url is" + url + json);
@@ -1092,7 +1092,7 @@ public class APIHandler : MonoBehaviour
 
     IEnumerator SubmitEditClasses()
     {
-        string url = Server.baseEndPoint + "lectures/teacher/classes";
+        string url = Service.baseUri + "lectures/teacher/classes";
         Debug.Log($"Updating classes at: {url}");
 
         
@@ -1151,7 +1151,7 @@ public class APIHandler : MonoBehaviour
 
     IEnumerator EditLecture()
     {
-        string url = Server.baseEndPoint + $"lectures/{lectureID}/description";
+        string url = Service.baseUri + $"lectures/{lectureID}/description";
         Debug.Log($"Updating lecture at: {url}");
         string cleanedText = System.Text.RegularExpressions.Regex.Replace(it.text, @"<color=.*?>|</color>|\r|\n", "");
         UpdateJson user = new UpdateJson(loginResponse.user.id, cleanedText);
@@ -1210,7 +1210,7 @@ public class APIHandler : MonoBehaviour
     public IEnumerator StartLecture(string jsonData, AzureSpeechToText azureSpeechToText)
     {
         Debug.Log("start lecture" + jsonData);
-        string url = Server.baseEndPoint + "lectures/start";
+        string url = Service.baseUri + "lectures/start";
 
         using (UnityWebRequest request = new UnityWebRequest(url, "POST"))
         {
@@ -1346,7 +1346,7 @@ public class APIHandler : MonoBehaviour
         int userId = loginResponse.user.id;
 
         string jsonBody = "{\"title\":\"" + className_val + "\",\"class_id\":" + classId + ",\"user_id\":" + userId + "}";
-        string url = Server.baseEndPoint + "lectures/start";
+        string url = Service.baseUri + "lectures/start";
         using (UnityWebRequest req = new UnityWebRequest(url, "POST"))
         {
             byte[] bodyRaw = new UTF8Encoding().GetBytes(jsonBody);
@@ -1395,7 +1395,7 @@ public class APIHandler : MonoBehaviour
         else
         {
             var data = new MessageData{ message = msg, class_id = instance.loginResponse.user.school_data.classes[instance.className.value].id};
-            string url = Server.baseEndPoint + "broadcast/to-class";
+            string url = Service.baseUri + "broadcast/to-class";
             
                 string json = JsonUtility.ToJson(data);
                 
@@ -1450,7 +1450,7 @@ public class APIHandler : MonoBehaviour
     public IEnumerator SaveToServer(int classID, string titleName, string descreption)
     {
         MessageDataSave dataObject = new MessageDataSave(titleName, classID,loginResponse.user.id, descreption);
-        string url = Server.baseEndPoint + "lectures/stop";
+        string url = Service.baseUri + "lectures/stop";
             string json = JsonUtility.ToJson(dataObject);
             Debug.Log("url is" + url + json);
             using (UnityWebRequest request = new UnityWebRequest(url, "POST"))
@@ -1485,7 +1485,7 @@ public class APIHandler : MonoBehaviour
             yield break;
         }
         MessageDataSave dataObject = new MessageDataSave(titleName, classID, userID, descreption);
-        string url = Server.baseEndPoint + "lectures/stop";
+        string url = Service.baseUri + "lectures/stop";
         string json = JsonUtility.ToJson(dataObject);
         Debug.Log("url is" + url + json);
         using (UnityWebRequest request = new UnityWebRequest(url, "POST"))
@@ -1524,7 +1524,7 @@ public class APIHandler : MonoBehaviour
     {
         if (string.IsNullOrEmpty(lectureID) || string.IsNullOrEmpty(description)) yield break;
 
-        string url = Server.baseEndPoint + $"lectures/{lectureID}/description";
+        string url = Service.baseUri + $"lectures/{lectureID}/description";
         UpdateJson user = new UpdateJson(loginResponse.user.id, description);
         string json = user.ToJson();
         var body = new UTF8Encoding().GetBytes(json);

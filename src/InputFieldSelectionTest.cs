@@ -7,7 +7,7 @@ using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using static LessonUI;
+using OneNoteHelperNamespace;
 
 public class InputFieldSelectionTest : MonoBehaviour
 {
