@@ -357,7 +357,6 @@ namespace UnityEngine
             foreach (GameObject go in roots.ToList()) DestroyNow(go);
             coroutines.Clear(); destroyQueue.Clear(); destroyTimers.Clear(); invokes.Clear();
             context.Clear();
-            while (commands.TryDequeue(out _)) { }
             pendingScene = null; quitRequested = false; loading = false;
             clock.Restart();
             Time.frameCount = 0; Time.time = 0; Time.deltaTime = 0;
@@ -374,6 +373,11 @@ namespace UnityEngine
 
         static void RunInitializers(RuntimeInitializeLoadType when)
         {
+            // Assemblies load lazily; the scripts' assembly may not be loaded before its first scene.
+            foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies().ToList())
+                foreach (AssemblyName r in a.GetReferencedAssemblies())
+                    if (!r.Name.StartsWith("System") && !r.Name.StartsWith("Microsoft") && !r.Name.StartsWith("xunit") && r.Name != "netstandard")
+                        try { Assembly.Load(r); } catch (Exception) { }
             foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic))
             {
                 Type[] types;
