@@ -273,7 +273,7 @@ public static class Scenes
         api.transscriptScreen = transcript;
         speech.transcriptionPreview = TmpLabel("TranscriptionPreview", transcript.transform);
         GameObject stop = null;
-        stop = Btn("StopButton", transcript.transform, speech.StopRecognition, () => { Hide(stop); Show(start); Show(speech.resumeButton); }).gameObject;
+        stop = Btn("StopButton", transcript.transform, speech.StopRecognition, () => { Hide(stop); Show(start); Show(panel); Show(speech.resumeButton); }).gameObject;
         speech.stopButton = api.stopButton = stop;
         speech.resumeButton = Btn("ResumeButton", transcript.transform, speech.ResumeRecording).gameObject;
         GameObject logout = Obj("LogoutScreen", canvas, false);

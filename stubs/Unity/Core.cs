@@ -44,6 +44,7 @@ namespace UnityEngine
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
         internal static void RaiseLog(string c, string s, LogType t) => logMessageReceived?.Invoke(c, s, t);
+        internal static void ClearLogListeners() => logMessageReceived = null;
 
         public static string version { get; set; } = "1.0";
         public static int targetFrameRate = -1;
@@ -67,7 +68,7 @@ namespace UnityEngine
         /// <summary>The stand-in browser: logs the URL, then after a short pause GETs it, following redirects.</summary>
         public static void OpenURL(string url)
         {
-            Console.WriteLine("[Browser] " + url);
+            Debug.Log("[Browser] " + url);
             Task.Run(async () =>
             {
                 await Task.Delay(300);
@@ -81,7 +82,7 @@ namespace UnityEngine
                         Uri location = r.Headers.Location;
                         next = (int)r.StatusCode / 100 == 3 && location != null ? new Uri(new Uri(next), location).ToString() : null;
                     }
-                    catch (Exception e) { Console.WriteLine("[Browser] " + e.Message); next = null; }
+                    catch (Exception e) { Debug.LogWarning("[Browser] " + e.Message); next = null; }
                 }
             });
         }

@@ -352,6 +352,15 @@ namespace UnityEngine
         /// <summary>Clears every object and all engine state, then runs the start-up methods and loads scene 0.</summary>
         public static void Boot()
         {
+            Clear();
+            RunInitializers(RuntimeInitializeLoadType.BeforeSceneLoad);
+            SceneManagement.SceneManager.Build(0);
+            RunInitializers(RuntimeInitializeLoadType.AfterSceneLoad);
+        }
+
+        /// <summary>Destroys every object and clears the engine's state.</summary>
+        public static void Clear()
+        {
             mainThread = Thread.CurrentThread;
             SynchronizationContext.SetSynchronizationContext(context);
             foreach (GameObject go in roots.ToList()) DestroyNow(go);
@@ -360,15 +369,13 @@ namespace UnityEngine
             pendingScene = null; quitRequested = false; loading = false;
             clock.Restart();
             Time.frameCount = 0; Time.time = 0; Time.deltaTime = 0;
+            Application.ClearLogListeners();
             PlayerPrefs.Load();
             Input.Reset();
             Microphone.Reset();
             GUIUtility.systemCopyBuffer = "";
             Microsoft.CognitiveServices.Speech.SpeechRecognizer.running.Clear();
             ConsoleDevice.Reset();
-            RunInitializers(RuntimeInitializeLoadType.BeforeSceneLoad);
-            SceneManagement.SceneManager.Build(0);
-            RunInitializers(RuntimeInitializeLoadType.AfterSceneLoad);
         }
 
         static void RunInitializers(RuntimeInitializeLoadType when)
@@ -378,7 +385,8 @@ namespace UnityEngine
                 foreach (AssemblyName r in a.GetReferencedAssemblies())
                     if (!r.Name.StartsWith("System") && !r.Name.StartsWith("Microsoft") && !r.Name.StartsWith("xunit") && r.Name != "netstandard")
                         try { Assembly.Load(r); } catch (Exception) { }
-            foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic))
+            string engine = typeof(Engine).Assembly.GetName().Name;
+            foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && a.GetReferencedAssemblies().Any(r => r.Name == engine)))
             {
                 Type[] types;
                 try { types = a.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
@@ -471,7 +479,7 @@ namespace UnityEngine
 
         public static void Broadcast(string message, params object[] args)
         {
-            foreach (Behaviour b in Behaviours()) if (b.awoken) Call(b, message, args);
+            foreach (Behaviour b in Behaviours()) if (b.awoken && b.gameObject.activeInHierarchy) Call(b, message, args);
         }
 
         internal static void RequestScene(object scene) => pendingScene = scene;
