@@ -294,7 +294,8 @@ public static class Scenes
         api.parents = Obj("ClassList", subjects.transform).transform;
         Btn("SaveClassesButton", subjects.transform, api.CallingUpdate);
         Btn("CloseClassesButton", subjects.transform, api.ClosePanel);
-        Btn("ClassListButton", panel.transform, () => api.GetAllClasses(api.onClickToggle));
+        // The list is filled while the panel is open: DisplayClasses finds the labels of active buttons only.
+        Btn("ClassListButton", panel.transform, () => { api.GetAllClasses(null); api.onClickToggle(); });
 
         // The lecture dashboard and the description screen
         GameObject dashboard = Obj("DashboardScreen", canvas, false);

@@ -37,7 +37,7 @@ public class TeacherRegistrationUI : MonoBehaviour
         foreach (ClassesName schoolClass in school.classes)
         {
             GameObject buttonObj = Instantiate(classButtonPrefab, classParent);
-            buttonObj.GetComponentInChildren<Text>().text = schoolClass.class_number;
+            buttonObj.GetComponentInChildren<Text>(true).text = schoolClass.class_number;
             string classId = schoolClass.id.ToString();
             Transform tick = buttonObj.transform.Find("TickImage");
             if (tick != null) tick.gameObject.SetActive(false);

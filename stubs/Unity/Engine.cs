@@ -120,6 +120,7 @@ namespace UnityEngine
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
         public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>();
+        public T GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
 
         public static GameObject Find(string name)
         {
@@ -138,6 +139,7 @@ namespace UnityEngine
         public T GetComponent<T>() => attachedTo.GetComponent<T>();
         public Component GetComponent(Type type) => attachedTo.GetComponent(type);
         public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>();
+        public T GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
     }
 
     public class Transform : Component, IEnumerable
@@ -190,13 +192,15 @@ namespace UnityEngine
         public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
-        public new T GetComponentInChildren<T>()
+        public new T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+
+        public new T GetComponentInChildren<T>(bool includeInactive)
         {
-            if (!gameObject.activeInHierarchy) return default;
+            if (!includeInactive && !gameObject.activeInHierarchy) return default;
             if (gameObject.GetComponent<T>() is T own && own != null) return own;
             foreach (Transform c in children.ToList())
             {
-                T found = c.GetComponentInChildren<T>();
+                T found = c.GetComponentInChildren<T>(includeInactive);
                 if (found != null) return found;
             }
             return default;
