@@ -12,7 +12,7 @@ public class AccountTests : AppTest
     {
         Start();
         Do("click " + button);
-        Assert.True(Until(() => (Find(schoolDropdown).GetComponent<Dropdown>()?.options.Count ?? TmpDropdown(schoolDropdown).options.Count) == 3));
+        Expect(() => (Find(schoolDropdown).GetComponent<Dropdown>()?.options.Count ?? TmpDropdown(schoolDropdown).options.Count) == 3);
     }
 
     [Fact]
@@ -29,7 +29,7 @@ public class AccountTests : AppTest
         Do("type RegPassword secret12");
         Do("type RegConfirm secret12");
         Do("click RegisterButton");
-        Assert.True(Until(() => Active("LoginScreen")));
+        Expect(() => Active("LoginScreen"));
         UserRecShouldBe("ida@nordby.example", "student", "NB01");
     }
 
@@ -56,7 +56,7 @@ public class AccountTests : AppTest
         Assert.Equal("please select atleast one class", Message);
         Do("click ClassButton(Clone)");
         Do("click TeacherRegisterButton");
-        Assert.True(Until(() => Active("LoginScreen")));
+        Expect(() => Active("LoginScreen"));
         UserRecShouldBe("ole@sydby.example", "teacher", "SB02");
         Assert.Equal(new[] { 3 }, server.Users.Single(u => u.email == "ole@sydby.example").classes);
     }
@@ -68,7 +68,7 @@ public class AccountTests : AppTest
         Do("click ForgotPasswordButton");
         Do("type ForgotEmail " + Teacher);
         Do("click SendResetButton");
-        Assert.True(Until(() => Active("LoginScreen")));
+        Expect(() => Active("LoginScreen"));
         Assert.Equal("Der er sendt en e-mail til nulstilling af adgangskode", Message);
     }
 
@@ -79,12 +79,12 @@ public class AccountTests : AppTest
         LoginTeacher();
         Do("click BackButton");
         Do("click LogoutConfirmButton");
-        Assert.True(Until(() => Active("LoginScreen") && server.Tokens.Count == 0));
+        Expect(() => Active("LoginScreen") && server.Tokens.Count == 0);
         Assert.False(Active("HomeScreen"));
 
         LoginStudent();
         Do("click StudentLogoutButton");
-        Assert.True(Until(() => Active("LoginScreen") && server.Tokens.Count == 0));
+        Expect(() => Active("LoginScreen") && server.Tokens.Count == 0);
         Assert.False(Active("StudentDashboard"));
     }
 
@@ -94,7 +94,7 @@ public class AccountTests : AppTest
         Start();
         LoginStudent();
         Do("quit");
-        Assert.True(Until(() => server.Tokens.Count == 0));
+        Expect(() => server.Tokens.Count == 0);
     }
 
     [Fact]
@@ -103,12 +103,12 @@ public class AccountTests : AppTest
         Start();
         LoginTeacher();
         Do("click ClassListButton");
-        Assert.True(Until(() => Active("ClassListPanel") && Find("ClassList").transform.childCount == 2));
+        Expect(() => Active("ClassListPanel") && Find("ClassList").transform.childCount == 2);
         Assert.True(Find("ClassList").transform.GetChild(0).Find("TickImage").gameObject.activeSelf);
         Do("click ClassButton(Clone)");
         Assert.False(Find("ClassList").transform.GetChild(0).Find("TickImage").gameObject.activeSelf);
         Do("click SaveClassesButton");
-        Assert.True(Until(() => !Active("ClassListPanel")));
+        Expect(() => !Active("ClassListPanel"));
         Assert.Equal(new[] { 2 }, server.Users.Single(u => u.id == 1).classes);
         Assert.Equal(new[] { "7B" }, Find("ClassDropdown").GetComponent<Dropdown>().options.Select(o => o.text));
     }

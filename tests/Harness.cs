@@ -51,6 +51,14 @@ public abstract class AppTest : IDisposable
 
     protected bool Until(Func<bool> condition, float seconds = 10f) => Engine.RunUntil(condition, seconds);
 
+    /// <summary>Steps until the condition holds; on failure the last log lines tell what happened.</summary>
+    protected void Expect(Func<bool> condition, float seconds = 10f)
+    {
+        // One more frame once it holds, as a user acts only on a drawn screen (Start has run).
+        if (Until(condition, seconds)) { Engine.Step(); return; }
+        lock (logs) Assert.Fail("condition not met; last log lines:\n" + string.Join("\n", logs.Skip(Math.Max(0, logs.Count - 25))) + "\n" + ConsoleDevice.Show());
+    }
+
     protected void Wait(float seconds) => Engine.RunFor(seconds);
 
     protected static GameObject Find(string name) => GameObject.Find(name);
@@ -79,14 +87,14 @@ public abstract class AppTest : IDisposable
     {
         TypeLogin(Teacher, "teacher123");
         Do("click LoginButton");
-        Assert.True(Until(() => Active("HomeScreen")), "teacher home not shown");
+        Expect(() => Active("HomeScreen"));
     }
 
     protected void LoginStudent()
     {
         TypeLogin(Student, "student123");
         Do("click LoginButton");
-        Assert.True(Until(() => Active("StudentDashboard")), "student scene not loaded");
+        Expect(() => Active("StudentDashboard"));
     }
 
     protected const string Teacher = "teacher@nordby.example";

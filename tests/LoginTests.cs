@@ -9,7 +9,7 @@ public class LoginTests : AppTest
     {
         server.AppVersion = "9.9.9";
         Start();
-        Assert.True(Until(() => Active("UpdateScreen")));
+        Expect(() => Active("UpdateScreen"));
         TypeLogin(Teacher, "teacher123");
         Do("click LoginButton");
         Assert.Equal("Opdater venligst appen først!", Message);
@@ -31,7 +31,7 @@ public class LoginTests : AppTest
         Start();
         lock (server.Gate) server.Tokens.Clear();
         LoginStudent();
-        Assert.True(Until(() => Logged("Got socket_id")), "student socket not started");
+        Expect(() => Logged("Got socket_id"));
     }
 
     [Fact]
@@ -41,10 +41,10 @@ public class LoginTests : AppTest
         TypeLogin("not-an-email", "x");
         Do("click LoginButton");
         Assert.Equal("Indtast venligst en gyldig e-mail!", Message);
-        Assert.True(Until(() => Message == null, 5f));
+        Expect(() => Message == null, 5f);
         TypeLogin(Teacher, "wrong");
         Do("click LoginButton");
-        Assert.True(Until(() => Message != null));
+        Expect(() => Message != null);
         Assert.Equal("Forkerte loginoplysninger", Message);
         Assert.Empty(server.Tokens);
     }
@@ -56,9 +56,9 @@ public class LoginTests : AppTest
         Start();
         TypeLogin(Teacher, "teacher123");
         Do("click LoginButton");
-        Assert.True(Until(() => Active("ForceLoginScreen")));
+        Expect(() => Active("ForceLoginScreen"));
         Do("click ForceLoginButton");
-        Assert.True(Until(() => Active("HomeScreen")));
+        Expect(() => Active("HomeScreen"));
         Assert.DoesNotContain(old, server.Tokens.Keys);
     }
 
@@ -80,8 +80,8 @@ public class LoginTests : AppTest
         LoginTeacher();
 
         Start();
-        Assert.True(Until(() => Shown("LoginEmail") == Teacher));
-        Assert.True(Until(() => Active("HomeScreen")), "remembered user not logged in");
+        Expect(() => Shown("LoginEmail") == Teacher);
+        Expect(() => Active("HomeScreen"));
 
         PlayerPrefs.SetInt("SessionExpired", 1);
         Start();
