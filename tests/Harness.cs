@@ -45,6 +45,8 @@ public abstract class AppTest : IDisposable
     {
         Engine.Boot();
         Application.logMessageReceived += (c, s, t) => { lock (logs) logs.Add(c); };
+        Engine.Step(); // the first frame: Start methods run before a user can act
+
     }
 
     protected string Do(string command) => ConsoleDevice.Execute(command);
