@@ -380,6 +380,7 @@ public static class Scenes
         ui.tryAgainButton = Btn("TryAgainButton", eleven.transform);
         Hide(ui.tryAgainButton.gameObject);
 
+        Obj("GoogleDocs", null).AddComponent<GoogleDocsOAuth>();
         GameObject docs = Obj("DocumentChooser", canvas);
         CheckAvailableDoc chooser = docs.AddComponent<CheckAvailableDoc>();
         chooser.docPannel = Obj("DocumentPanel", docs.transform, false);
@@ -392,7 +393,6 @@ public static class Scenes
         chooser.errorMessageText = Label("DocErrorText", chooser.errorPanel.transform);
         Btn("ChooseDocumentButton", docs.transform, () => Show(chooser.docPannel));
 
-        Obj("GoogleDocs", null).AddComponent<GoogleDocsOAuth>();
         Obj("ForegroundTracker", null).AddComponent<ForegroundTracker>();
     }
 }
