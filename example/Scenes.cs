@@ -328,6 +328,7 @@ public static class Scenes
 
     static void BuildMain()
     {
+        Obj("GoogleDocs", null).AddComponent<GoogleDocsOAuth>();
         Transform canvas = Root(out Transform prefabs);
 
         GameObject screen = Obj("StudentDashboard", canvas);
@@ -380,7 +381,6 @@ public static class Scenes
         ui.tryAgainButton = Btn("TryAgainButton", eleven.transform);
         Hide(ui.tryAgainButton.gameObject);
 
-        Obj("GoogleDocs", null).AddComponent<GoogleDocsOAuth>();
         GameObject docs = Obj("DocumentChooser", canvas);
         CheckAvailableDoc chooser = docs.AddComponent<CheckAvailableDoc>();
         chooser.docPannel = Obj("DocumentPanel", docs.transform, false);
