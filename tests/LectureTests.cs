@@ -47,7 +47,7 @@ public class LectureTests : AppTest
     [Fact]
     public void Job11_DashboardColoursAFinishedDescriptionAndSavesAnEdit()
     {
-        var done = AddLecture(1, "Historie", "Første sætning. Anden sætning.", DateTime.UtcNow.AddHours(-2), ongoing: false);
+        var done = AddLecture(1, "Historie", "Første sætning. Anden. Tredje.  . Fjerde.", DateTime.UtcNow.AddHours(-2), ongoing: false);
         Start();
         LoginTeacher();
         Do("click DashboardButton");
@@ -55,7 +55,7 @@ public class LectureTests : AppTest
         Assert.Contains("7A : Historie", Shown("LectureCard(Clone)/Label") ?? Find("LectureCard(Clone)").GetComponentInChildren<TMPro.TMP_Text>().text);
         Do("click LectureCard(Clone)");
         Assert.True(Active("DescriptionScreen"));
-        Assert.Equal("<color=#1A8A2E>Første sætning.</color>\n<color=#2154CC>Anden sætning.</color>\n", Shown("DescriptionField"));
+        Assert.Equal("<color=#1A8A2E>Første sætning.</color>\n<color=#2154CC>Anden.</color>\n<color=#992E8C>Tredje.</color>\n<color=#1A8A2E>Fjerde.</color>\n", Shown("DescriptionField"));
         Do("click EditButton");
         Do("type DescriptionField <color=red>Ny tekst.</color>");
         Do("click SaveButton");
