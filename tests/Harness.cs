@@ -121,6 +121,18 @@ public abstract class AppTest : IDisposable
         return l;
     }
 
+    /// <summary>A teacher's broadcast to a class, sent to the server as the teacher's app does.</summary>
+    protected void Broadcast(string token, int classId, string message)
+    {
+        using var client = new System.Net.Http.HttpClient();
+        var req = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, url + "/api/broadcast/to-class")
+        {
+            Content = new System.Net.Http.StringContent($"{{\"class_id\":{classId},\"message\":\"{message}\"}}", System.Text.Encoding.UTF8, "application/json"),
+        };
+        req.Headers.Add("Authorization", "Bearer " + token);
+        Assert.True(client.SendAsync(req).Result.IsSuccessStatusCode);
+    }
+
     public void Dispose()
     {
         Engine.Clear();

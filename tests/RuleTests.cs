@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using TMPro;
 using Xunit;
 
@@ -79,28 +77,17 @@ public class LiveTextRuleTests : AppTest
         return list.ToArray();
     }
 
-    void Broadcast(int classId, string message)
-    {
-        using var client = new HttpClient();
-        var req = new HttpRequestMessage(HttpMethod.Post, url + "/api/broadcast/to-class")
-        {
-            Content = new StringContent($"{{\"class_id\":{classId},\"message\":\"{message}\"}}", Encoding.UTF8, "application/json"),
-        };
-        req.Headers.Add("Authorization", "Bearer " + teacher);
-        Assert.True(client.SendAsync(req).Result.IsSuccessStatusCode);
-    }
-
     [Fact]
     public void WebSocketDropsRepeatedTextAndMessagesForAnotherClass()
     {
         OpenLive();
-        Broadcast(1, "[INTERIM]Hej med jer alle sammen.");
+        Broadcast(teacher, 1, "[INTERIM]Hej med jer alle sammen.");
         Expect(() => Items().Length == 2);
-        Broadcast(1, "[FINAL]Hej med jer alle sammen. Vi starter nu.");
+        Broadcast(teacher, 1, "[FINAL]Hej med jer alle sammen. Vi starter nu.");
         Expect(() => Items().Length == 3);
-        Broadcast(1, "[FINAL]Vi starter nu.");
+        Broadcast(teacher, 1, "[FINAL]Vi starter nu.");
         lock (server.Gate) server.ActiveClass[server.ActiveClass.Single().Key] = 2;
-        Broadcast(2, "[FINAL]Kemi er noget andet.");
+        Broadcast(teacher, 2, "[FINAL]Kemi er noget andet.");
         Expect(() => Logged("Ignored message for Class 2"));
         Wait(1f);
         Assert.Equal(new[] { "Hej med jer alle sammen.", "Vi starter nu." }, Items().Skip(1));

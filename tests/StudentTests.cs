@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using StubServer;
 using TMPro;
 using UnityEngine;
@@ -83,17 +81,6 @@ public class StudentTests : AppTest
         Broadcast(teacher, 1, "[FINAL]Næste time.");
         Wait(1.5f);
         Assert.Equal(3, LectureText().Length);
-    }
-
-    void Broadcast(string token, int classId, string message)
-    {
-        using var client = new HttpClient();
-        var req = new HttpRequestMessage(HttpMethod.Post, url + "/api/broadcast/to-class")
-        {
-            Content = new StringContent($"{{\"class_id\":{classId},\"message\":\"{message}\"}}", Encoding.UTF8, "application/json"),
-        };
-        req.Headers.Add("Authorization", "Bearer " + token);
-        Assert.True(client.SendAsync(req).Result.IsSuccessStatusCode);
     }
 
     [Fact]

@@ -192,21 +192,17 @@ namespace UnityEngine.UI
         public string shownText => contentType == ContentType.Password ? new string('*', value.Length) : value;
     }
 
-    public class Dropdown : Selectable
+    /// <summary>What Dropdown and TMP_Dropdown share: options, a value that raises onValueChanged, a caption.</summary>
+    public abstract class DropdownCore<TOption> : Selectable
     {
-        public class OptionData
-        {
-            public string text;
-            public Sprite image;
-            public OptionData() { }
-            public OptionData(string text) { this.text = text; }
-        }
         public class DropdownEvent : UnityEvent<int> { }
-
-        public Text captionText;
-        public List<OptionData> options = new List<OptionData>();
+        public List<TOption> options = new List<TOption>();
         public DropdownEvent onValueChanged = new DropdownEvent();
         int current;
+
+        protected abstract string TextOf(TOption option);
+        protected abstract TOption Option(string text);
+        protected abstract void ShowCaption(string text);
 
         public int value
         {
@@ -224,13 +220,25 @@ namespace UnityEngine.UI
             if (notify) onValueChanged.Invoke(current);
         }
 
-        public void RefreshShownValue()
+        public void RefreshShownValue() => ShowCaption(options.Count > 0 ? TextOf(options[Mathf.Clamp(current, 0, options.Count - 1)]) : "");
+        public void ClearOptions() { options.Clear(); current = 0; RefreshShownValue(); }
+        public void AddOptions(List<string> list) { options.AddRange(list.Select(Option)); RefreshShownValue(); }
+    }
+
+    public class Dropdown : DropdownCore<Dropdown.OptionData>
+    {
+        public class OptionData
         {
-            if (captionText != null) captionText.text = options.Count > 0 ? options[Mathf.Clamp(current, 0, options.Count - 1)].text : "";
+            public string text;
+            public Sprite image;
+            public OptionData() { }
+            public OptionData(string text) { this.text = text; }
         }
 
-        public void ClearOptions() { options.Clear(); current = 0; RefreshShownValue(); }
-        public void AddOptions(List<string> list) { options.AddRange(list.Select(s => new OptionData(s))); RefreshShownValue(); }
+        public Text captionText;
+        protected override string TextOf(OptionData option) => option.text;
+        protected override OptionData Option(string text) => new OptionData(text);
+        protected override void ShowCaption(string text) { if (captionText != null) captionText.text = text; }
     }
 
     public class LayoutElement : UIBehaviour
@@ -301,7 +309,7 @@ namespace TMPro
         public void ActivateInputField() { }
     }
 
-    public class TMP_Dropdown : Selectable
+    public class TMP_Dropdown : DropdownCore<TMP_Dropdown.OptionData>
     {
         public class OptionData
         {
@@ -309,36 +317,11 @@ namespace TMPro
             public OptionData() { }
             public OptionData(string text) { this.text = text; }
         }
-        public class DropdownEvent : UnityEvent<int> { }
 
         public TMP_Text captionText;
-        public List<OptionData> options = new List<OptionData>();
-        public DropdownEvent onValueChanged = new DropdownEvent();
-        int current;
-
-        public int value
-        {
-            get => current;
-            set => Set(value, true);
-        }
-
-        public void SetValueWithoutNotify(int input) => Set(input, false);
-
-        void Set(int v, bool notify)
-        {
-            if (v == current || options.Count == 0) return;
-            current = UnityEngine.Mathf.Clamp(v, 0, options.Count - 1);
-            RefreshShownValue();
-            if (notify) onValueChanged.Invoke(current);
-        }
-
-        public void RefreshShownValue()
-        {
-            if (captionText != null) captionText.text = options.Count > 0 ? options[UnityEngine.Mathf.Clamp(current, 0, options.Count - 1)].text : "";
-        }
-
-        public void ClearOptions() { options.Clear(); current = 0; RefreshShownValue(); }
-        public void AddOptions(List<string> list) { options.AddRange(list.Select(s => new OptionData(s))); RefreshShownValue(); }
+        protected override string TextOf(OptionData option) => option.text;
+        protected override OptionData Option(string text) => new OptionData(text);
+        protected override void ShowCaption(string text) { if (captionText != null) captionText.text = text; }
     }
 }
 
