@@ -193,15 +193,20 @@ namespace UnityEngine.UI
     }
 
     /// <summary>What Dropdown and TMP_Dropdown share: options, a value that raises onValueChanged, a caption.</summary>
-    public abstract class DropdownCore<TOption> : Selectable
+    public abstract class DropdownCore : Selectable
     {
+        public class OptionData
+        {
+            public string text;
+            public Sprite image;
+            public OptionData() { }
+            public OptionData(string text) { this.text = text; }
+        }
         public class DropdownEvent : UnityEvent<int> { }
-        public List<TOption> options = new List<TOption>();
+        public List<OptionData> options = new List<OptionData>();
         public DropdownEvent onValueChanged = new DropdownEvent();
         int current;
 
-        protected abstract string TextOf(TOption option);
-        protected abstract TOption Option(string text);
         protected abstract void ShowCaption(string text);
 
         public int value
@@ -220,24 +225,14 @@ namespace UnityEngine.UI
             if (notify) onValueChanged.Invoke(current);
         }
 
-        public void RefreshShownValue() => ShowCaption(options.Count > 0 ? TextOf(options[Mathf.Clamp(current, 0, options.Count - 1)]) : "");
+        public void RefreshShownValue() => ShowCaption(options.Count > 0 ? options[Mathf.Clamp(current, 0, options.Count - 1)].text : "");
         public void ClearOptions() { options.Clear(); current = 0; RefreshShownValue(); }
-        public void AddOptions(List<string> list) { options.AddRange(list.Select(Option)); RefreshShownValue(); }
+        public void AddOptions(List<string> list) { options.AddRange(list.Select(t => new OptionData(t))); RefreshShownValue(); }
     }
 
-    public class Dropdown : DropdownCore<Dropdown.OptionData>
+    public class Dropdown : DropdownCore
     {
-        public class OptionData
-        {
-            public string text;
-            public Sprite image;
-            public OptionData() { }
-            public OptionData(string text) { this.text = text; }
-        }
-
         public Text captionText;
-        protected override string TextOf(OptionData option) => option.text;
-        protected override OptionData Option(string text) => new OptionData(text);
         protected override void ShowCaption(string text) { if (captionText != null) captionText.text = text; }
     }
 
@@ -309,18 +304,9 @@ namespace TMPro
         public void ActivateInputField() { }
     }
 
-    public class TMP_Dropdown : DropdownCore<TMP_Dropdown.OptionData>
+    public class TMP_Dropdown : DropdownCore
     {
-        public class OptionData
-        {
-            public string text;
-            public OptionData() { }
-            public OptionData(string text) { this.text = text; }
-        }
-
         public TMP_Text captionText;
-        protected override string TextOf(OptionData option) => option.text;
-        protected override OptionData Option(string text) => new OptionData(text);
         protected override void ShowCaption(string text) { if (captionText != null) captionText.text = text; }
     }
 }
