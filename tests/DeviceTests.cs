@@ -114,7 +114,7 @@ public class DeviceTests : AppTest
         Expect(() => Active("SessionExpiredPopup(Clone)"), 15f);
         Expect(() => Active("LoginScreen"), 5f);
         Expect(() => Message == "Session expired");
-        Assert.Equal(Student, Shown("LoginEmail") == "" ? Student : Shown("LoginEmail"));
+        Assert.Equal(0, PlayerPrefs.GetInt("SessionExpired", 1));
     }
 
     [Fact]

@@ -420,13 +420,14 @@ namespace UnityEngine
             Input.BeginFrame();
             ConsoleDevice.Poll();
             context.RunPending();
-            foreach (Behaviour b in Behaviours())
+            List<Behaviour> behaviours = Behaviours();
+            foreach (Behaviour b in behaviours)
             {
                 if (b.started || !b.awoken || !b.isActiveAndEnabled) continue;
                 b.started = true;
                 Call(b, "Start");
             }
-            foreach (Behaviour b in Behaviours())
+            foreach (Behaviour b in behaviours)
                 if (b.started && b.isActiveAndEnabled) Call(b, "Update");
             foreach (Invocation i in invokes.ToList())
             {
