@@ -93,7 +93,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime => deltaTime;
-        public static float unscaledTime => time;
         public static float timeScale = 1f;
         public static int frameCount { get; internal set; }
         public static float realtimeSinceStartup => Engine.Now;
@@ -210,11 +209,8 @@ namespace UnityEngine
 
         public static void SetInt(string key, int value) => Set(key, value);
         public static void SetString(string key, string value) => Set(key, value);
-        public static void SetFloat(string key, float value) => Set(key, value);
         public static int GetInt(string key, int defaultValue = 0) => values.TryGetValue(key, out object v) && v is long or int ? Convert.ToInt32(v) : defaultValue;
-        public static float GetFloat(string key, float defaultValue = 0f) => values.TryGetValue(key, out object v) && v is double or float ? Convert.ToSingle(v) : defaultValue;
         public static string GetString(string key, string defaultValue = "") => values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
-        public static bool HasKey(string key) => values.ContainsKey(key);
         public static void DeleteKey(string key) { values.Remove(key); Save(); }
         public static void DeleteAll() { values.Clear(); Save(); }
     }
@@ -304,7 +300,6 @@ namespace UnityEngine
             return clip;
         }
 
-        public static void End(string deviceName) => recording.Remove(deviceName ?? "");
         public static bool IsRecording(string deviceName) => recording.ContainsKey(deviceName ?? "") && list.Contains(deviceName);
 
         public static int GetPosition(string deviceName)

@@ -81,7 +81,6 @@ namespace UnityEngine.Networking
         public static string EscapeURL(string s) => Uri.EscapeDataString(s ?? "");
 
         public void SetRequestHeader(string name, string value) => headers[name] = value;
-        public string GetRequestHeader(string name) => headers.TryGetValue(name, out string v) ? v : null;
 
         /// <summary>Where a URL goes: to STUB_SERVER when set and the host is not loopback.</summary>
         public static string Route(string url)

@@ -161,15 +161,14 @@ namespace UnityEngine.UI
         }
     }
 
-    public class InputField : Selectable
+    /// <summary>What InputField and TMP_InputField share: text that raises onValueChanged when it changes.</summary>
+    public abstract class InputCore : Selectable
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
         public class OnChangeEvent : UnityEvent<string> { }
         public OnChangeEvent onValueChanged = new OnChangeEvent();
-        public ContentType contentType;
-        public Text textComponent;
         string value = "";
-        bool focused;
+
+        protected virtual void ShowText(string text) { }
 
         public string text
         {
@@ -179,17 +178,23 @@ namespace UnityEngine.UI
                 string v = value ?? "";
                 if (this.value == v) return;
                 this.value = v;
+                ShowText(v);
                 onValueChanged.Invoke(v);
             }
         }
+    }
 
-        public bool isFocused => focused && EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject;
-        public void ActivateInputField() => focused = true;
-        public void DeactivateInputField() => focused = false;
+    public class InputField : InputCore
+    {
+        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+        public ContentType contentType;
+        public Text textComponent;
+
+        public void ActivateInputField() { }
         public void ForceLabelUpdate() { }
 
         /// <summary>What the field shows: a password shows one '*' a character.</summary>
-        public string shownText => contentType == ContentType.Password ? new string('*', value.Length) : value;
+        public string shownText => contentType == ContentType.Password ? new string('*', text.Length) : text;
     }
 
     /// <summary>What Dropdown and TMP_Dropdown share: options, a value that raises onValueChanged, a caption.</summary>
@@ -280,28 +285,12 @@ namespace TMPro
 
     public class TextMeshProUGUI : TMP_Text { }
 
-    public class TMP_InputField : Selectable
+    public class TMP_InputField : InputCore
     {
-        public class OnChangeEvent : UnityEvent<string> { }
-        public OnChangeEvent onValueChanged = new OnChangeEvent();
         public TMP_Text textComponent;
         public int selectionAnchorPosition, selectionFocusPosition;
-        string value = "";
 
-        public string text
-        {
-            get => value;
-            set
-            {
-                string v = value ?? "";
-                if (this.value == v) return;
-                this.value = v;
-                if (textComponent != null) textComponent.text = v;
-                onValueChanged.Invoke(v);
-            }
-        }
-
-        public void ActivateInputField() { }
+        protected override void ShowText(string text) { if (textComponent != null) textComponent.text = text; }
     }
 
     public class TMP_Dropdown : DropdownCore
