@@ -273,7 +273,7 @@ public static class Scenes
         api.transscriptScreen = transcript;
         speech.transcriptionPreview = TmpLabel("TranscriptionPreview", transcript.transform);
         GameObject stop = null;
-        stop = Btn("StopButton", transcript.transform, speech.StopRecognition, () => { Hide(stop); Show(start); Show(panel); Show(speech.resumeButton); }).gameObject;
+        stop = Btn("StopButton", transcript.transform, speech.StopRecognition, () => { Hide(stop); Show(start); Show(panel); Show(speech.backButton); }).gameObject;
         speech.stopButton = api.stopButton = stop;
         speech.resumeButton = Btn("ResumeButton", transcript.transform, speech.ResumeRecording).gameObject;
         GameObject logout = Obj("LogoutScreen", canvas, false);
@@ -294,8 +294,8 @@ public static class Scenes
         api.parents = Obj("ClassList", subjects.transform).transform;
         Btn("SaveClassesButton", subjects.transform, api.CallingUpdate);
         Btn("CloseClassesButton", subjects.transform, api.ClosePanel);
-        // The list is filled while the panel is open: DisplayClasses finds the labels of active buttons only.
-        Btn("ClassListButton", panel.transform, () => { api.GetAllClasses(null); api.onClickToggle(); });
+        // The list is filled only when the panel opens: DisplayClasses finds the labels of active buttons only.
+        Btn("ClassListButton", panel.transform, () => { api.onClickToggle(); if (subjects.activeSelf) api.GetAllClasses(null); });
 
         // The lecture dashboard and the description screen
         GameObject dashboard = Obj("DashboardScreen", canvas, false);

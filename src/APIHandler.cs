@@ -361,6 +361,7 @@ public class APIHandler : MonoBehaviour
         {
             isLogin = true;
             homeScreen.SetActive(true);
+            transscriptScreen.SetActive(true);
             homeScreen.GetComponent<AzureSpeechToText>().SetData();
 
         }

@@ -997,7 +997,7 @@ public class AzureSpeechToText : MonoBehaviour
             // Not disposed here
         }
 
-        if (resumeButton != null) resumeButton.SetActive(false);
+        if (resumeButton != null) resumeButton.SetActive(true);
 
         StartCoroutine(WaitAndSave());
     }

@@ -62,6 +62,7 @@ public class GetLectures : MonoBehaviour
     private int _consecutive401Count = 0;
     private const int MAX_401_RETRIES = 10;
     private bool _hasLoadedInitially = false;
+    private Coroutine pollLoop;
     /// <summary>
     /// Singleton that survives scene loads; a later copy destroys its whole GameObject, with any
     /// other components on it.
@@ -86,7 +87,12 @@ public class GetLectures : MonoBehaviour
 
     public void GetUserData()
     {
-        StartCoroutine(PollForUpdates());
+        // A login starts from a clean poll state: no earlier loop, back-off or hash.
+        if (pollLoop != null) StopCoroutine(pollLoop);
+        isRequestRunning = false;
+        _consecutive401Count = 0;
+        previousHash = "";
+        pollLoop = StartCoroutine(PollForUpdates());
     }
 
     IEnumerator PollForUpdates()
@@ -145,7 +151,7 @@ public class GetLectures : MonoBehaviour
                         Debug.LogError("[Auth] Exceeded max 401 retries — showing session expired popup");
                         StartCoroutine(ShowPopupAndRedirect());
                         // isRequestRunning stays true after this exit, which keeps the poll loop
-                        // from fetching again.
+                        // from fetching again until the next login.
                         yield break; // Stop the polling loop
                     }
 
@@ -212,8 +218,7 @@ public class GetLectures : MonoBehaviour
     IEnumerator ShowPopupAndRedirect()
     {
         Debug.Log("[Auth] 401 Unauthorized — Showing Session Expired Popup");
-        // Setting this flag with no matching reset keeps the poll loop idle until the scene
-        // reloads.
+        // The flag keeps the poll loop idle until the next login (GetUserData) clears it.
         isRequestRunning = true; // Stop polling
         Connection.isLogout = true; // Pause other calls
 

@@ -72,15 +72,34 @@ public class AccountTests : AppTest
         Assert.Equal("Der er sendt en e-mail til nulstilling af adgangskode", Message);
     }
 
+    int Lectures(string status) { lock (server.Gate) return server.Lectures.Count(l => l.status == status); }
+
     [Fact]
     public void Job08_TeacherLogsOutAndStudentLogsOutBackToSceneZero()
     {
         Start();
         LoginTeacher();
+        Do("type LectureTitle Biologi");
+        Do("click StartButton");
+        Expect(() => Active("StopButton"));
+        Do("click StopButton");
+        Expect(() => Active("BackButton") && Lectures("completed") == 1);
         Do("click BackButton");
         Do("click LogoutConfirmButton");
         Expect(() => Active("LoginScreen") && server.Tokens.Count == 0);
         Assert.False(Active("HomeScreen"));
+
+        // Logging in again: the next lecture can be stopped and is not taken for a stale one.
+        LoginTeacher();
+        Do("type LectureTitle Fysik");
+        Do("click StartButton");
+        Expect(() => Active("StopButton") && Lectures("ongoing") == 1);
+        Wait(3);
+        Assert.Equal(1, Lectures("ongoing"));
+        Do("click StopButton");
+        Do("click BackButton");
+        Do("click LogoutConfirmButton");
+        Expect(() => Active("LoginScreen") && server.Tokens.Count == 0);
 
         LoginStudent();
         Do("click StudentLogoutButton");

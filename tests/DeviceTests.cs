@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -108,13 +109,22 @@ public class DeviceTests : AppTest
     [Fact]
     public void Job21_FailedReLoginShowsSessionExpiredAndReturnsToLogin()
     {
+        AddLecture(1, "Historie", "Første sætning.", DateTime.UtcNow.AddHours(-2), ongoing: false);
         Start();
         LoginStudent();
+        Expect(() => Active("StudentLectureCard(Clone)"));
         lock (server.Gate) { server.Tokens.Clear(); server.Users.Single(u => u.id == 2).password = "changed"; }
         Expect(() => Active("SessionExpiredPopup(Clone)"), 15f);
         Expect(() => Active("LoginScreen"), 5f);
         Expect(() => Message == "Session expired");
         Assert.Equal(0, PlayerPrefs.GetInt("SessionExpired", 1));
+
+        // A new login fetches the lectures again.
+        lock (server.Gate) server.Lectures.Clear();
+        var fresh = AddLecture(2, "Geografi", "Nyt.", DateTime.UtcNow.AddHours(-1), ongoing: false);
+        TypeLogin(Student, "changed");
+        Do("click LoginButton");
+        Expect(() => Find("StudentLectureCard(Clone)")?.GetComponent<PerviousLecture>().lectureId == fresh.id);
     }
 
     [Fact]

@@ -31,6 +31,17 @@ public class LectureTests : AppTest
         Expect(() => Lecture(id).status == "completed");
         Assert.Equal("cells divide when they grow. that is how we grow too. ", Lecture(id).description);
         Assert.True(Active("StartButton"));
+
+        // Resume goes on under a lecture restarted with the class name; the next Stop saves the new text.
+        lock (logs) logs.Clear();
+        Do("click ResumeButton");
+        Expect(() => Active("StopButton"));
+        Do("say plants need light.");
+        Expect(() => Ongoing(2)?.title == "7B" && Logged("[Lecture] ✅ Auto-restarted lecture") && Logged("Server accepted broadcast"));
+        int resumed = Ongoing(2).id;
+        Do("click StopButton");
+        Expect(() => Lecture(resumed).status == "completed");
+        Assert.Equal("plants need light. ", Lecture(resumed).description);
     }
 
     [Fact]
@@ -127,7 +138,7 @@ public class LectureStartRefusalTests : AppTest
     [Fact]
     public void DuplicateStartWithinAMinuteOfAStopIsRefused()
     {
-        lock (server.Gate) server.LastStop[1] = DateTime.UtcNow;
+        AddLecture(1, "Biologi", "", DateTime.UtcNow.AddMinutes(-45), ongoing: false);
         TryStart("Biologi");
         Expect(() => Message != null);
         Assert.Equal("En lignende lektion blev for nylig afsluttet. Vent venligst et øjeblik, før du starter igen.", Message);

@@ -143,8 +143,10 @@ namespace StubServer
                             },
                         }, 409);
                     if (ongoing != null) return Ok(new { message = "Lecture already ongoing", lecture = s.LectureBody(ongoing) });
-                    if (s.LastStop.TryGetValue(classId, out DateTime stopped) && DateTime.UtcNow - stopped < TimeSpan.FromMinutes(1))
-                        return Ok(new { error = "duplicate_lecture_detected", time_remaining = $"{60 - (int)(DateTime.UtcNow - stopped).TotalSeconds} seconds" }, 409);
+                    // A similar lecture: same class and title, stopped within the last minute.
+                    LectureRec similar = s.Lectures.LastOrDefault(l => l.class_id == classId && l.title == (string)b["title"] && DateTime.UtcNow - l.end < TimeSpan.FromMinutes(1));
+                    if (similar != null)
+                        return Ok(new { error = "duplicate_lecture_detected", time_remaining = $"{60 - (int)(DateTime.UtcNow - similar.end.Value).TotalSeconds} seconds" }, 409);
                     var lecture = new LectureRec
                     {
                         id = s.NextId(), user_id = u.id, class_id = classId, title = (string)b["title"],
@@ -167,7 +169,6 @@ namespace StubServer
                     if (!string.IsNullOrEmpty((string)b["description"])) l.description = (string)b["description"];
                     l.status = "completed";
                     l.end = l.updated = DateTime.UtcNow;
-                    s.LastStop[classId] = DateTime.UtcNow;
                     return Ok(new { message = "Lecture stopped", lecture = s.LectureBody(l) });
                 }
             });

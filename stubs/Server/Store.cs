@@ -30,7 +30,6 @@ namespace StubServer
         public List<LectureRec> Lectures = new();
         public Dictionary<string, int> Tokens = new();            // live token -> user id
         public Dictionary<string, int> ActiveClass = new();       // socket id -> class id
-        public Dictionary<int, DateTime> LastStop = new();        // class id -> time of the last stop
         public Dictionary<string, string> Documents = new();      // Google document id -> text
         public HashSet<string> GoogleCodes = new(), GoogleAccess = new(), GoogleRefresh = new();
         int nextId = 1000;
