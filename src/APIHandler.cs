@@ -1154,7 +1154,8 @@ public class APIHandler : MonoBehaviour
     {
         string url = Service.baseUri + $"lectures/{lectureID}/description";
         Debug.Log($"Updating lecture at: {url}");
-        string cleanedText = System.Text.RegularExpressions.Regex.Replace(it.text, @"<color=.*?>|</color>|\r|\n", "");
+        string cleanedText = System.Text.RegularExpressions.Regex.Replace(it.text, @"<color=.*?>|</color>", "");
+        cleanedText = System.Text.RegularExpressions.Regex.Replace(cleanedText, @"\r\n|\r|\n", " ").Trim();
         UpdateJson user = new UpdateJson(loginResponse.user.id, cleanedText);
 
         string json = user.ToJson();

@@ -26,9 +26,8 @@ public class ColorTagLiveEditor : MonoBehaviour
         overlayText.fontSize = inputField.textComponent.fontSize;
         overlayText.alignment = inputField.textComponent.alignment;
         overlayText.raycastTarget = false;
-        // The overlay starts disabled, so nothing is visible until another caller enables it,
-        // because the field's own text is made transparent below.
-        overlayText.enabled = false; // show only when toggled
+        // The overlay shows the text, as the field's own text is made transparent below.
+        overlayText.enabled = true;
 
         // Stretch overlay to input field
         RectTransform rt = overlayText.rectTransform;

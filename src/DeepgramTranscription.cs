@@ -97,38 +97,47 @@ public class DeepgramTranscription : MonoBehaviour
     {
         // Access microphone directly
 
-        AudioClip clip = Microphone.Start(Microphone.devices[0], true, 1, SAMPLE_RATE);
+        string device = Microphone.devices[0];
+        AudioClip clip = Microphone.Start(device, true, 1, SAMPLE_RATE);
+        int readPos = 0;
 
-        // Stream audio data in chunks to Deepgram WebSocket
+        // Stream the newly recorded samples in chunks to Deepgram WebSocket
         while (isRecording)
         {
-            float[] audioData = new float[CHUNK_SIZE];
-            // The read always starts at sample 16000 - 4096 = 11904, the fixed tail of the looping
-            // buffer, wherever recording is at the time.
-            clip.GetData(audioData, clip.samples - CHUNK_SIZE); // Get the last CHUNK_SIZE samples
+            int writePos = Microphone.GetPosition(device);
+            // The looping clip wrapped: reading restarts from the clip start.
+            if (writePos < readPos) readPos = 0;
 
-            // Convert the audio data into a byte array
-            byte[] audioBytes = ConvertAudioToByteArray(audioData);
-
-            // Send the audio chunk to Deepgram via WebSocket
-            if (ws.State == WebSocketState.Open)
+            if (writePos > readPos)
             {
-                ws.Send(audioBytes);
+                float[] audioData = new float[writePos - readPos];
+                clip.GetData(audioData, readPos);
+                readPos = writePos;
+
+                // Convert the audio data into a byte array
+                byte[] audioBytes = ConvertAudioToByteArray(audioData);
+
+                // Send the audio chunk to Deepgram via WebSocket
+                if (ws.State == WebSocketState.Open)
+                {
+                    ws.Send(audioBytes);
+                }
             }
 
-            // At 4096 samples every 0.1 s, about 40960 samples per second are sent against a 16000
-            // Hz source.
             yield return new WaitForSeconds(0.1f); // Simulate real-time streaming
         }
     }
 
-    // Convert audio data from float[] to byte[]
+    // Convert audio data from float[] to 16-bit little-endian PCM (linear16)
     private byte[] ConvertAudioToByteArray(float[] audioData)
     {
-        // The raw 32-bit float bytes are copied as they are, 4096 floats giving 16384 bytes per
-        // chunk.
-        byte[] byteArray = new byte[audioData.Length * 4]; // 4 bytes per float
-        Buffer.BlockCopy(audioData, 0, byteArray, 0, byteArray.Length);
+        byte[] byteArray = new byte[audioData.Length * 2]; // 2 bytes per sample
+        for (int i = 0; i < audioData.Length; i++)
+        {
+            short sample = (short)(Mathf.Clamp(audioData[i], -1f, 1f) * short.MaxValue);
+            byteArray[i * 2] = (byte)(sample & 0xFF);
+            byteArray[i * 2 + 1] = (byte)((sample >> 8) & 0xFF);
+        }
         return byteArray;
     }
 

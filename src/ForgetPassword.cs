@@ -99,7 +99,7 @@ public class ForgetPassword : MonoBehaviour
                 return;
             }
             // Any other button -> route to TAB behaviour
-            HandleTab();
+            Focus(order[(index + 1) % order.Length]);
             return;
         }
 

@@ -101,7 +101,7 @@ void HandleEnter()
     // 4. Handle buttons
     if (current is Button btn)
     {
-        // Only loginButton responds to Enter; register and the other buttons go through HandleTab.
+        // Only loginButton responds to Enter; register and the other buttons move focus on, as Tab does.
         if (btn == loginButton && btn.interactable)
         {
             btn.onClick.Invoke();
@@ -109,7 +109,7 @@ void HandleEnter()
         }
 
         // Any other button -> route to TAB behaviour
-        HandleTab();
+        Focus(order[(index + 1) % order.Length]);
         return;
     }
 
@@ -117,7 +117,7 @@ void HandleEnter()
     if (current is Toggle toggle)
     {
         toggle.isOn = !toggle.isOn;
-        HandleTab();
+        Focus(order[(index + 1) % order.Length]);
         return;
     }
 

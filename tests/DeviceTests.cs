@@ -84,7 +84,7 @@ public class DeviceTests : AppTest
         Assert.Equal("ForgotEmail", Selected);
         Key("Tab");
         Assert.Equal("SendResetButton", Selected);
-        Key("Tab");
+        Key("Return");
         Assert.Equal("ForgotBackToLogin", Selected);
         Key("Return");
         Assert.True(Active("LoginScreen"));
@@ -149,14 +149,20 @@ public class DeviceTests : AppTest
         Start();
         LoginTeacher();
         Expect(() => Logged("WebSocket connection opened."));
+        float started = Time.realtimeSinceStartup;
         Do("click DeepgramStartButton");
+        Wait(2f);
         Expect(() => Logged("Transcription result: {\"type\":\"Results\""));
         Do("click DeepgramStopButton");
+        float recorded = Time.realtimeSinceStartup - started;
         Wait(0.3f);
-        int results;
-        lock (logs) results = logs.Count(l => l.StartsWith("Transcription result:"));
+        string[] results;
+        lock (logs) results = logs.Where(l => l.StartsWith("Transcription result:")).ToArray();
         Wait(0.5f);
-        lock (logs) Assert.Equal(results, logs.Count(l => l.StartsWith("Transcription result:")));
+        lock (logs) Assert.Equal(results.Length, logs.Count(l => l.StartsWith("Transcription result:")));
+        // The stand-in counts the seconds of 16 kHz linear16 audio it received.
+        double seconds = System.Text.Json.JsonDocument.Parse(results.Last().Substring("Transcription result: ".Length)).RootElement.GetProperty("duration").GetDouble();
+        Assert.InRange(seconds, 1.0, recorded);
     }
 
     [Fact]
@@ -181,8 +187,10 @@ public class DeviceTests : AppTest
         Do("click DashboardButton");
         Expect(() => Active("LectureCard(Clone)"));
         Do("click LectureCard(Clone)");
-        var editor = Find("DescriptionField").GetComponent<ColorTagLiveEditor>();
-        editor.GetComponent<TMPro.TMP_InputField>().text = "a\nb\nc\nd";
-        Assert.Equal("<color=#1B8A2F>a</color>\n<color=#2255CC>b</color>\n<color=#9B2D8B>c</color>\n<color=#FFFFFF>d</color>", editor.GetFinalRichText());
+        Do("type DescriptionField a\nb\nc\nd");
+        // The field's own text is transparent; the overlay shows the lines in their colours.
+        var overlay = Find("OverlayText").GetComponent<TMPro.TMP_Text>();
+        Assert.True(overlay.enabled);
+        Assert.Equal("<color=#1B8A2F>a</color>\n<color=#2255CC>b</color>\n<color=#9B2D8B>c</color>\n<color=#FFFFFF>d</color>", overlay.text);
     }
 }

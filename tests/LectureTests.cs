@@ -68,6 +68,9 @@ public class LectureTests : AppTest
         Assert.True(Active("DescriptionScreen"));
         Assert.Equal("<color=#1A8A2E>Første sætning.</color>\n<color=#2154CC>Anden.</color>\n<color=#992E8C>Tredje.</color>\n<color=#1A8A2E>Fjerde.</color>\n", Shown("DescriptionField"));
         Do("click EditButton");
+        Do("click SaveButton");
+        Expect(() => Lecture(done.id).description == "Første sætning. Anden. Tredje. Fjerde.");
+        Do("click EditButton");
         Do("type DescriptionField <color=red>Ny tekst.</color>");
         Do("click SaveButton");
         Expect(() => Lecture(done.id).description == "Ny tekst.");

@@ -84,7 +84,7 @@ namespace UnityEngine
                     case "focus": Engine.Broadcast("OnApplicationFocus", rest == "on"); break;
                     case "pause": Engine.Broadcast("OnApplicationPause", rest == "on"); break;
                     case "wait": resumeAt = Time.time + float.Parse(rest, CultureInfo.InvariantCulture); break;
-                    case "show": output = Show(); break;
+                    case "show": output = rest.Length > 0 ? Show(Need(rest)) : Show(); break;
                     case "quit": Engine.Quit(); break;
                     default: output = "unknown command: " + cmd; break;
                 }
@@ -94,7 +94,15 @@ namespace UnityEngine
             return output;
         }
 
-        static GameObject Need(string name) => GameObject.Find(name) ?? throw new ArgumentException("no active object named " + name);
+        /// <summary>NAME is the first active object of that name; NAME@N the Nth, counting from 1.</summary>
+        static GameObject Need(string name)
+        {
+            int at = name.LastIndexOf('@');
+            GameObject go = at < 0 ? GameObject.Find(name) : Engine.AllObjects()
+                .Where(g => g.activeInHierarchy && g.name == name.Substring(0, at))
+                .ElementAtOrDefault(int.Parse(name.Substring(at + 1), CultureInfo.InvariantCulture) - 1);
+            return go ?? throw new ArgumentException("no active object named " + name);
+        }
 
         static void Click(GameObject go)
         {
@@ -102,6 +110,27 @@ namespace UnityEngine
             if (handler == null) throw new ArgumentException(go.name + " takes no clicks");
             if (go.GetComponent<Selectable>() is Selectable s && s != null && s.interactable) s.Select();
             handler.OnPointerClick(new PointerEventData(EventSystem.current) { position = Input.mousePosition });
+        }
+
+        /// <summary>An object and its active children, each with its text, text colour and size, and an image's colour and sprite.</summary>
+        static string Show(GameObject root)
+        {
+            var sb = new StringBuilder();
+            static string Colour(Graphic g) => "#" + ColorUtility.ToHtmlStringRGB(g.color) + (g.color.a < 1f ? $" alpha {g.color.a:0.##}" : "") + (g.enabled ? "" : " (hidden)");
+            void Walk(GameObject go, int depth)
+            {
+                sb.Append(' ', depth * 2).Append(go.name).Append(':');
+                foreach (Component c in go.components)
+                {
+                    if (c is Text t) sb.Append($" \"{t.text.Replace("\n", "\\n")}\" {Colour(t)} size {t.fontSize}");
+                    else if (c is TMP_Text m) sb.Append($" \"{m.text.Replace("\n", "\\n")}\" {Colour(m)} size {m.fontSize}");
+                    else if (c is Image i) sb.Append($" image {Colour(i)} sprite {(i.sprite != null ? i.sprite.name : "none")}");
+                }
+                sb.AppendLine();
+                foreach (Transform child in go.transform) if (child.gameObject.activeSelf) Walk(child.gameObject, depth + 1);
+            }
+            Walk(root, 0);
+            return sb.ToString().TrimEnd();
         }
 
         /// <summary>Every active object that shows text: name, text, whether selected; then the clipboard.</summary>
