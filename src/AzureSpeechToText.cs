@@ -666,7 +666,7 @@ public class AzureSpeechToText : MonoBehaviour
     /// <summary>
     /// Converts float[-1,1] normalized samples to signed 16-bit PCM little-endian bytes.
     /// </summary>
-    private byte[] ConvertSamplesToPCM16(float[] samples, int length)
+    internal static byte[] ConvertSamplesToPCM16(float[] samples, int length)
     {
         byte[] pcm = new byte[length * 2];
         int idx = 0;

@@ -131,14 +131,7 @@ public class DeepgramTranscription : MonoBehaviour
     // Convert audio data from float[] to 16-bit little-endian PCM (linear16)
     private byte[] ConvertAudioToByteArray(float[] audioData)
     {
-        byte[] byteArray = new byte[audioData.Length * 2]; // 2 bytes per sample
-        for (int i = 0; i < audioData.Length; i++)
-        {
-            short sample = (short)(Mathf.Clamp(audioData[i], -1f, 1f) * short.MaxValue);
-            byteArray[i * 2] = (byte)(sample & 0xFF);
-            byteArray[i * 2 + 1] = (byte)((sample >> 8) & 0xFF);
-        }
-        return byteArray;
+        return AzureSpeechToText.ConvertSamplesToPCM16(audioData, audioData.Length);
     }
 
     // Send initial configuration request to Deepgram

@@ -98,9 +98,7 @@ public class ForgetPassword : MonoBehaviour
                 btn.onClick.Invoke();
                 return;
             }
-            // Any other button -> route to TAB behaviour
-            Focus(order[(index + 1) % order.Length]);
-            return;
+            // Any other button -> route to TAB behaviour: step 5 moves to the next control
         }
 
         // 5. For any other selectable inside our list, just move to the next one

@@ -108,17 +108,13 @@ void HandleEnter()
             return;
         }
 
-        // Any other button -> route to TAB behaviour
-        Focus(order[(index + 1) % order.Length]);
-        return;
+        // Any other button -> route to TAB behaviour: step 6 moves to the next control
     }
 
     // 5. Handle Toggle -> toggle state then move focus
     if (current is Toggle toggle)
     {
         toggle.isOn = !toggle.isOn;
-        Focus(order[(index + 1) % order.Length]);
-        return;
     }
 
     // 6. For any other selectable inside our list, just move to the next one

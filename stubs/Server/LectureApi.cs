@@ -130,6 +130,7 @@ namespace StubServer
                     UserRec u = Auth(s, r);
                     if (u == null) return Unauthorized();
                     int classId = Int(b["class_id"]);
+                    string title = (string)b["title"];
                     if (s.Class(classId) == null) return Ok(new { message = "Unknown class" }, 422);
                     LectureRec ongoing = s.Lectures.FirstOrDefault(l => l.class_id == classId && l.status == "ongoing");
                     if (ongoing != null && ongoing.user_id != u.id)
@@ -144,12 +145,12 @@ namespace StubServer
                         }, 409);
                     if (ongoing != null) return Ok(new { message = "Lecture already ongoing", lecture = s.LectureBody(ongoing) });
                     // A similar lecture: same class and title, stopped within the last minute.
-                    LectureRec similar = s.Lectures.LastOrDefault(l => l.class_id == classId && l.title == (string)b["title"] && DateTime.UtcNow - l.end < TimeSpan.FromMinutes(1));
+                    LectureRec similar = s.Lectures.LastOrDefault(l => l.class_id == classId && l.title == title && DateTime.UtcNow - l.end < TimeSpan.FromMinutes(1));
                     if (similar != null)
                         return Ok(new { error = "duplicate_lecture_detected", time_remaining = $"{60 - (int)(DateTime.UtcNow - similar.end.Value).TotalSeconds} seconds" }, 409);
                     var lecture = new LectureRec
                     {
-                        id = s.NextId(), user_id = u.id, class_id = classId, title = (string)b["title"],
+                        id = s.NextId(), user_id = u.id, class_id = classId, title = title,
                         start = DateTime.UtcNow, updated = DateTime.UtcNow,
                     };
                     s.Lectures.Add(lecture);
