@@ -322,7 +322,6 @@ public class APIHandler : MonoBehaviour
     {
         isLoginRequestInProgress = false;
         SetLoginButtonInteractable(true);
-        StartTokenRefreshTimer();
     }
 
     public void LogoutClick()
@@ -566,6 +565,7 @@ public class APIHandler : MonoBehaviour
 
                     completeAction?.Invoke(request.downloadHandler.text);
                     CompleteLoginRequest();
+                    StartTokenRefreshTimer();
                 }
                 else
                 {
@@ -637,6 +637,7 @@ public class APIHandler : MonoBehaviour
 
                     completeAction?.Invoke(request.downloadHandler.text);
                     CompleteLoginRequest();
+                    StartTokenRefreshTimer();
                 }
                 else
                 {
@@ -685,6 +686,7 @@ public class APIHandler : MonoBehaviour
             {
                 Debug.Log($" Successfully logged out: {request.downloadHandler.text}");
                 Connection.isLogout = true;
+                if (_tokenRefreshCoroutine != null) StopCoroutine(_tokenRefreshCoroutine);
                 PlayerPrefs.DeleteAll(); // clears ALL PlayerPrefs
                 rememberMe = PlayerPrefs.GetInt("RememberMeFlag",0)==1;
                 rememberme.sprite = rememberMe ? remembermeSprite[0] : remembermeSprite[1];
@@ -891,7 +893,7 @@ public class APIHandler : MonoBehaviour
         {
             LogMessage("Der skal være mindst 6 cifre i dit kodeord");
         }
-        else if (confirmpasswordField.text.Contains(passwordRegistField.text) == false)
+        else if (confirmpasswordField.text != passwordRegistField.text)
         {
             LogMessage("Bekræftelsesadgangskoden matcher ikke!");
         }
@@ -961,7 +963,7 @@ public class APIHandler : MonoBehaviour
         {
             LogMessage("Der skal være mindst 6 cifre i dit kodeord");
         }
-        else if (teacherconfirmpasswordField.text.Contains(teacherpasswordRegistField.text) == false)
+        else if (teacherconfirmpasswordField.text != teacherpasswordRegistField.text)
         {
             LogMessage("Bekræftelsesadgangskoden matcher ikke!");
         }
@@ -1301,6 +1303,10 @@ public class APIHandler : MonoBehaviour
                     {
                         Debug.LogWarning($"[Lecture] Server rejected start: duplicate_lecture_detected. {response.time_remaining}");
                         LogMessage("En lignende lektion blev for nylig afsluttet. Vent venligst et øjeblik, før du starter igen.");
+                    }
+                    else
+                    {
+                        LogMessage(request.error);
                     }
                     
                 }

@@ -75,6 +75,9 @@ public class AzureSpeechToText : MonoBehaviour
 
     public InputField title;
     int classId;
+    // The named microphone being captured for the push stream, and its clip; null when none.
+    private string _captureMic;
+    private AudioClip _captureClip;
     void OnEnable()
     {
         finalText = string.Empty;
@@ -241,6 +244,9 @@ public class AzureSpeechToText : MonoBehaviour
         if (startButton != null)
             startButton.SetActive(false);
 
+        // A newly started lecture counts its duration from its own start.
+        classStartTime = DateTime.MinValue;
+
         // Start 2s description sync loop for real-time finalDescreption syncing
         _lastSyncedDescription = "";
         _syncActive = true;
@@ -319,6 +325,7 @@ public class AzureSpeechToText : MonoBehaviour
             AudioConfig audioConfig;
             PushAudioInputStream pushStream = null;
             AudioClip micClip = null;
+            EndMicCapture();
 
             // Unity capture is used only when a named, non-"Default" device is chosen and more
             // than one device exists. Otherwise the SDK's default microphone input is used.
@@ -337,6 +344,8 @@ public class AzureSpeechToText : MonoBehaviour
                 // This captures into a looping 10-second clip at 16 kHz, which is 160000 samples
                 // per channel. StreamMicToAzure reads it as a ring buffer.
                 micClip = Microphone.Start(selectedMic, true, 10, (int)SAMPLE_RATE);
+                _captureMic = selectedMic;
+                _captureClip = micClip;
 
                 // Create push audio input stream — we feed PCM frames into this
                 pushStream = AudioInputStream.CreatePushStream();
@@ -357,8 +366,8 @@ public class AzureSpeechToText : MonoBehaviour
             isRecognizing = true;
             lastSpokenTime = DateTime.UtcNow;
             _lastRecognitionEventTime = DateTime.UtcNow;
-            // The class start is set only once in this component's lifetime. Auto-retries and
-            // resumes therefore keep counting toward classDurationMinutes from the first start.
+            // The class start is set once per started lecture (CallRecordingafterSuccess clears it).
+            // Auto-retries and resumes therefore keep counting toward classDurationMinutes from it.
             if (classStartTime == DateTime.MinValue)
             {
                 classStartTime = DateTime.UtcNow;
@@ -499,6 +508,7 @@ public class AzureSpeechToText : MonoBehaviour
         catch (Exception ex)
             {
                 Debug.LogError("[Transcription] Error starting speech recognition: " + ex.Message);
+                isRecognizing = false;
             }
         }
 
@@ -626,18 +636,18 @@ public class AzureSpeechToText : MonoBehaviour
         int samplePos = 0;
         int channels = clip.channels;
 
-        while (Microphone.IsRecording(micName))
+        while (Microphone.IsRecording(micName) && clip == _captureClip)
         {
             int writePos = Microphone.GetPosition(micName);
-            // The write position jumped back, which means the looping clip wrapped. Reading
-            // restarts from the clip start.
-            if (writePos < samplePos)
+            int newSamples = writePos - samplePos;
+            // The write position jumped back, which means the looping clip wrapped. GetData reads
+            // on past the clip end from its start, so the samples up to the end are kept.
+            if (newSamples < 0)
             {
                 // Loop wrapped — mic is recording past the end of the clip buffer
-                samplePos = 0;
+                newSamples += clip.samples;
             }
 
-            int newSamples = writePos - samplePos;
             if (newSamples > 0)
             {
                 // GetData fills interleaved samples, so the array holds frames times channels. For
@@ -658,9 +668,19 @@ public class AzureSpeechToText : MonoBehaviour
             yield return null; // ~60 updates/sec
         }
 
-        // The loop ends only when the microphone stops recording, and closing the stream tells the
-        // recognizer that the audio has ended.
+        // The loop ends when the microphone stops recording or a new capture replaces this one,
+        // and closing the stream tells the recognizer that the audio has ended.
         pushStream.Close();
+    }
+
+    /// <summary>
+    /// Ends the microphone capture of the last start, so its streaming loop closes its push stream.
+    /// </summary>
+    private void EndMicCapture()
+    {
+        if (_captureClip == null) return;
+        _captureClip = null;
+        Microphone.End(_captureMic);
     }
 
     /// <summary>
@@ -994,8 +1014,11 @@ public class AzureSpeechToText : MonoBehaviour
             await recognizer.StopContinuousRecognitionAsync();
             isRecognizing = false;
             Debug.Log("[Transcription] Speech recognition stopped by user.");
-            // Not disposed here
+            // Disposed here, as Resume and retries build a new recognizer
+            recognizer.Dispose();
+            recognizer = null;
         }
+        EndMicCapture();
 
         if (resumeButton != null) resumeButton.SetActive(true);
 
@@ -1067,6 +1090,7 @@ public class AzureSpeechToText : MonoBehaviour
     private async Task StopAndDisposeRecognizer()
     {
         StopAllWatchers();
+        EndMicCapture();
         // The recognizer is disposed only if it is still marked recognizing. After a drop, it is
         // left for AutoRetryRecording to dispose.
         if (recognizer != null && isRecognizing)

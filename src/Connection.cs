@@ -104,6 +104,7 @@ public class Connection : MonoBehaviour
     // and displays them one-by-one with a delay, creating a "typing" effect.
     private Queue<List<string>> _staggerQueue = new Queue<List<string>>();
     private bool _staggerRunning = false;
+    private Coroutine _staggerCoroutine;
 
     void Awake()
     {
@@ -216,6 +217,20 @@ private IEnumerator InitWebSocket()
 
 
 
+/// <summary>
+/// Pusher closes a socket that sends nothing within its activity timeout, so an idle socket
+/// pings; the loop ends when its socket closes or is replaced.
+/// </summary>
+private IEnumerator KeepAlive(WebSocket socket, int activityTimeout)
+{
+    while (socket == websocket && socket.State == WebSocketState.Open)
+    {
+        yield return new WaitForSeconds(activityTimeout);
+        if (socket == websocket && socket.State == WebSocketState.Open)
+            socket.SendText("{\"event\":\"pusher:ping\",\"data\":{}}");
+    }
+}
+
 private async Task ConnectWebSocket()
 {
     try
@@ -253,6 +268,11 @@ private async Task ConnectWebSocket()
                     // can only begin once it has arrived.
                     StartCoroutine(AuthConnection());
                 }
+                StartCoroutine(KeepAlive(websocket, data.activity_timeout));
+                break;
+
+            case "pusher:ping":
+                websocket.SendText("{\"event\":\"pusher:pong\",\"data\":{}}");
                 break;
 
             case "unity.message.received":
@@ -373,8 +393,10 @@ private async Task ConnectWebSocket()
                 foreach (var delivered in _wsDeliveredTexts)
                 {
                     string deliveredLower = delivered.ToLowerInvariant();
-                    // Current text starts with a delivered text (delivered is a prefix)
-                    if (normalizedLower.Length > 10 && normalizedLower.StartsWith(deliveredLower.TrimEnd('.', '!', '?', ',')))
+                    string deliveredPrefix = deliveredLower.TrimEnd('.', '!', '?', ',');
+                    // Current text starts with a delivered text (delivered is a prefix); a short or
+                    // punctuation-only delivered text is no prefix
+                    if (normalizedLower.Length > 10 && deliveredPrefix.Length > 10 && normalizedLower.StartsWith(deliveredPrefix))
                     {
                         alreadyDelivered = true;
                         break;
@@ -536,7 +558,8 @@ private async Task ConnectWebSocket()
                 foreach (var delivered in _wsDeliveredTexts)
                 {
                     string deliveredLower = delivered.ToLowerInvariant();
-                    if (normalizedLower.Length > 10 && normalizedLower.StartsWith(deliveredLower.TrimEnd('.', '!', '?', ',')))
+                    string deliveredPrefix = deliveredLower.TrimEnd('.', '!', '?', ',');
+                    if (normalizedLower.Length > 10 && deliveredPrefix.Length > 10 && normalizedLower.StartsWith(deliveredPrefix))
                     {
                         alreadyDelivered = true;
                         break;
@@ -638,7 +661,7 @@ private async Task ConnectWebSocket()
             // it was started with.
             if (!_staggerRunning)
             {
-                StartCoroutine(ProcessStaggerQueue(appendToDescription));
+                _staggerCoroutine = StartCoroutine(ProcessStaggerQueue(appendToDescription));
             }
         }
         else
@@ -700,8 +723,8 @@ private async Task ConnectWebSocket()
     public void ResetPollingState()
     {
         _lastKnownDescription = "";
-        // Clearing the flag lets a new coroutine start, but a coroutine that is already running is
-        // not stopped. It simply finds the queue empty.
+        // The running playback is stopped with its queue, so a new coroutine is the only one.
+        if (_staggerCoroutine != null) StopCoroutine(_staggerCoroutine);
         _staggerQueue.Clear();
         _staggerRunning = false;
     }
@@ -731,7 +754,7 @@ private async Task ConnectWebSocket()
         };
         string bodyRaw = JsonConvert.SerializeObject(data);
         Debug.Log("bodyRaw" + bodyRaw);
-        var request = new UnityWebRequest(author_endPoint, "POST")
+        using var request = new UnityWebRequest(author_endPoint, "POST")
         {
             uploadHandler = new UploadHandlerRaw(System.Text.Encoding.UTF8.GetBytes(bodyRaw)),
             downloadHandler = new DownloadHandlerBuffer()

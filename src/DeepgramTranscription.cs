@@ -105,12 +105,13 @@ public class DeepgramTranscription : MonoBehaviour
         while (isRecording)
         {
             int writePos = Microphone.GetPosition(device);
-            // The looping clip wrapped: reading restarts from the clip start.
-            if (writePos < readPos) readPos = 0;
+            int newSamples = writePos - readPos;
+            // The looping clip wrapped: GetData reads on past the clip end from its start.
+            if (newSamples < 0) newSamples += clip.samples;
 
-            if (writePos > readPos)
+            if (newSamples > 0)
             {
-                float[] audioData = new float[writePos - readPos];
+                float[] audioData = new float[newSamples];
                 clip.GetData(audioData, readPos);
                 readPos = writePos;
 
@@ -126,6 +127,8 @@ public class DeepgramTranscription : MonoBehaviour
 
             yield return new WaitForSeconds(0.1f); // Simulate real-time streaming
         }
+        // Stopping releases the microphone.
+        Microphone.End(device);
     }
 
     // Convert audio data from float[] to 16-bit little-endian PCM (linear16)

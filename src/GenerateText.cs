@@ -54,7 +54,7 @@ public class GenerateText : MonoBehaviour
         transform.anchoredPosition = new Vector2(0, transform.sizeDelta.y);
     }
 
-    private string jsonPath = Application.dataPath + "/StreamingAssets/" + "TestJSON.json";
+    private string jsonPath;
     public void DestroyPerviousData()
     {
         for (int i = 0; i < parent.transform.childCount; i++)
@@ -67,6 +67,7 @@ public class GenerateText : MonoBehaviour
     {
         if (isTest)
         {
+            jsonPath = Application.streamingAssetsPath + "/TestJSON.json";
             // The file is read on a worker thread; data is only loaded when isTest is set.
             data = JsonUtility.FromJson<LectureData>(await Task.Run(() => { return File.ReadAllText(jsonPath); }));
         }

@@ -100,13 +100,16 @@ public class GoogleDocsOAuth : MonoBehaviour
     IEnumerator StartOAuthFlow()
     {
         var scopeString = string.Join(" ", scopes);
+        // The redirect must carry this state back, so a code from any other request is refused.
+        string state = Guid.NewGuid().ToString("N");
         string authUrl = "https://accounts.google.com/o/oauth2/auth" +
                          "?response_type=code" +
                          "&client_id=" + Uri.EscapeDataString(clientId) +
                          "&redirect_uri=" + Uri.EscapeDataString(redirectUri) +
                          "&scope=" + Uri.EscapeDataString(scopeString) +
                          "&access_type=offline" +
-                         "&prompt=consent";
+                         "&prompt=consent" +
+                         "&state=" + state;
 
         Application.OpenURL(authUrl);
         Debug.Log("Opened browser for login...");
@@ -116,13 +119,21 @@ public class GoogleDocsOAuth : MonoBehaviour
         listener.Start();
         Debug.Log("Listening for redirect...");
 
-        var context = listener.GetContext();
-        string code = context.Request.QueryString["code"];
+        // The redirect is awaited without blocking the main thread.
+        var contextTask = listener.GetContextAsync();
+        while (!contextTask.IsCompleted) yield return null;
+        var context = contextTask.Result;
+        string code = context.Request.QueryString["state"] == state ? context.Request.QueryString["code"] : null;
 
         byte[] buffer = Encoding.UTF8.GetBytes("<html><body><h2>Login successful. You may close this tab.</h2></body></html>");
         context.Response.OutputStream.Write(buffer, 0, buffer.Length);
         context.Response.Close();
         listener.Stop();
+        if (code == null)
+        {
+            Debug.LogError("Sign-in redirect refused: state does not match.");
+            yield break;
+        }
         Debug.Log("Received authorization code.");
         yield return StartCoroutine(ExchangeCodeForToken(code));
     }
@@ -166,7 +177,7 @@ public class GoogleDocsOAuth : MonoBehaviour
         string createUrl = "https://docs.googleapis.com/v1/documents";
         string jsonBody = "{\"title\": \"DSlexAI Google Doc\"}";
 
-        UnityWebRequest req = new UnityWebRequest(createUrl, "POST");
+        using UnityWebRequest req = new UnityWebRequest(createUrl, "POST");
         byte[] bodyRaw = Encoding.UTF8.GetBytes(jsonBody);
         req.uploadHandler = new UploadHandlerRaw(bodyRaw);
         req.downloadHandler = new DownloadHandlerBuffer();
@@ -205,7 +216,7 @@ public class GoogleDocsOAuth : MonoBehaviour
     {
         string getUrl = $"https://docs.googleapis.com/v1/documents/{documentId}";
 
-        UnityWebRequest getReq = UnityWebRequest.Get(getUrl);
+        using UnityWebRequest getReq = UnityWebRequest.Get(getUrl);
         getReq.SetRequestHeader("Authorization", "Bearer " + accessToken);
         yield return getReq.SendWebRequest();
 
@@ -234,11 +245,8 @@ public class GoogleDocsOAuth : MonoBehaviour
             }
         }
 
-        string safeText = textToInsert
-            .Replace("\\", "\\\\")
-            .Replace("\"", "\\\"")
-            .Replace("\r", "")
-            .Replace("\n", "");
+        // A JSON string literal, quotes included, that keeps line breaks and escapes control characters.
+        string safeText = Newtonsoft.Json.JsonConvert.ToString(textToInsert);
        
         string updateUrl = $"https://docs.googleapis.com/v1/documents/{documentId}:batchUpdate";
 
@@ -250,13 +258,13 @@ public class GoogleDocsOAuth : MonoBehaviour
                         ""location"": {{
                             ""index"": {endIndex}
                         }},
-                        ""text"": ""{safeText}""
+                        ""text"": {safeText}
                     }}
                 }}
             ]
         }}";
 
-        UnityWebRequest req = new UnityWebRequest(updateUrl, "POST");
+        using UnityWebRequest req = new UnityWebRequest(updateUrl, "POST");
         byte[] bodyRaw = Encoding.UTF8.GetBytes(jsonPayload);
         req.uploadHandler = new UploadHandlerRaw(bodyRaw);
         req.downloadHandler = new DownloadHandlerBuffer();

@@ -80,6 +80,13 @@ public class InputFieldSelectionTest : MonoBehaviour
         int selectionEnd = inputField.selectionFocusPosition;
         string capturedText = inputField.text;
 
+        // Never save LIVE placeholder text, whether clicked, double-clicked or selected.
+        if (capturedText.StartsWith("[LIVE]"))
+        {
+            Debug.Log("[Integration] Blocked copy of LIVE placeholder text — not real content.");
+            yield break;
+        }
+
         // Double-click path: read the word directly from the selection indices.
         if (isDoubleClick && selectionStart != selectionEnd)
         {

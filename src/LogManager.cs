@@ -97,7 +97,7 @@ public class LogManager : MonoBehaviour
         }
 
         // Redact token strings in JSON-like logs
-        if (message.Contains("\"token\""))
+        if (message.Contains("\"token\"", StringComparison.OrdinalIgnoreCase))
         {
             message = System.Text.RegularExpressions.Regex.Replace(
                 message,
@@ -108,7 +108,7 @@ public class LogManager : MonoBehaviour
         }
 
         // Redact password fields
-        if (message.Contains("password"))
+        if (message.Contains("password", StringComparison.OrdinalIgnoreCase))
         {
             message = System.Text.RegularExpressions.Regex.Replace(
                 message,

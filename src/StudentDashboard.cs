@@ -165,8 +165,10 @@ public class StudentDashboard : MonoBehaviour
 
     void DisplayEventsForWeek(Dictionary<System.DayOfWeek, List<LectureData>> dayEvents)
     {
-        foreach (System.DayOfWeek day in System.Enum.GetValues(typeof(System.DayOfWeek)))
+        // Monday first and Sunday last, so the weekend follows Friday in the shared column.
+        for (int i = 1; i <= 7; i++)
         {
+            System.DayOfWeek day = (System.DayOfWeek)(i % 7);
             if (dayEvents.TryGetValue(day, out List<LectureData> events))
             {
                 foreach (LectureData lecture in events)

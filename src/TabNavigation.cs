@@ -90,10 +90,14 @@ public class TabNavigation : MonoBehaviour
             int index = System.Array.IndexOf(order, current);
             if (index < 0) index = 0;
 
-            // Loop forward or backward through the order array
-            int next = shift
-                ? (index - 1 + order.Length) % order.Length
-                : (index + 1) % order.Length;
+            // Loop forward or backward through the order array, past missing or disabled controls
+            int next = index;
+            do
+            {
+                next = shift
+                    ? (next - 1 + order.Length) % order.Length
+                    : (next + 1) % order.Length;
+            } while (next != index && (order[next] == null || !order[next].interactable));
 
             Focus(order[next]);
         }

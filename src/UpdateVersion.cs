@@ -54,7 +54,7 @@ public class UpdateVersion : MonoBehaviour
         string url = "https://api.app-updates.example/api/app-version";
         Debug.Log("[Version] Checking version at: " + url);
        
-        UnityWebRequest request = UnityWebRequest.Get(url);
+        using UnityWebRequest request = UnityWebRequest.Get(url);
         yield return request.SendWebRequest();
  
         if (request.result != UnityWebRequest.Result.Success)

@@ -89,8 +89,11 @@ public class AccountTests : AppTest
         Expect(() => Active("LoginScreen") && server.Tokens.Count == 0);
         Assert.False(Active("HomeScreen"));
 
-        // Logging in again: the next lecture can be stopped and is not taken for a stale one.
+        // Logging in again: the next lecture can be stopped and is not taken for a stale one; its
+        // class length counts from its own start.
         LoginTeacher();
+        Find("HomeScreen").GetComponent<AzureSpeechToText>().classDurationMinutes = 0.03f;
+        Wait(2f);
         Do("type LectureTitle Fysik");
         Do("click StartButton");
         Expect(() => Active("StopButton") && Lectures("ongoing") == 1);

@@ -134,6 +134,7 @@ public class DeviceTests : AppTest
         LoginTeacher();
         Debug.Log("[Auth] header Authorization: Bearer abc.def.ghi");
         Debug.Log("{\"token\":\"eyJhbGciOi.secret\",\"password\":\"teacher123\"}");
+        Debug.Log("{\"Email\":\"a@b.dk\",\"Password\":\"teacher123\"}");
         string log = File.ReadAllText(Path.Combine(data, "debug_log.txt"));
         Assert.Contains("APP START", log);
         Assert.Contains("[Log] Login successful!", log);

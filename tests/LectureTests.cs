@@ -53,6 +53,9 @@ public class LectureTests : AppTest
         Do("choose MicrophoneDropdown 1");
         StartLecture("Fysik", 0);
         Expect(() => Logged("Using Unity microphone capture: USB Mic"));
+        Assert.True(UnityEngine.Microphone.IsRecording("USB Mic"));
+        Do("click StopButton");
+        Expect(() => !UnityEngine.Microphone.IsRecording("USB Mic"));
     }
 
     [Fact]

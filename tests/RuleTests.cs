@@ -86,11 +86,16 @@ public class LiveTextRuleTests : AppTest
         Broadcast(teacher, 1, "[FINAL]Hej med jer alle sammen. Vi starter nu.");
         Expect(() => Items().Length == 3);
         Broadcast(teacher, 1, "[FINAL]Vi starter nu.");
+        // A short text shown before is no prefix of a new sentence.
+        Broadcast(teacher, 1, "[FINAL]Ja.");
+        Expect(() => Items().Length == 4);
+        Broadcast(teacher, 1, "[FINAL]Ja det er rigtigt.");
+        Expect(() => Items().Length == 5);
         lock (server.Gate) server.ActiveClass[server.ActiveClass.Single().Key] = 2;
         Broadcast(teacher, 2, "[FINAL]Kemi er noget andet.");
         Expect(() => Logged("Ignored message for Class 2"));
         Wait(1f);
-        Assert.Equal(new[] { "Hej med jer alle sammen.", "Vi starter nu." }, Items().Skip(1));
+        Assert.Equal(new[] { "Hej med jer alle sammen.", "Vi starter nu.", "Ja.", "Ja det er rigtigt." }, Items().Skip(1));
     }
 
     [Fact]
@@ -106,7 +111,12 @@ public class LiveTextRuleTests : AppTest
         Expect(() => Items().Length == 3);
         c.HandlePolledTranscription("Helt ny tekst uden overlap.");
         Expect(() => Items().Length == 4);
-        Assert.Equal(new[] { "Tredje del.", "Fjerde del.", "Helt ny tekst uden overlap." }, Items().Skip(1));
+        // Polled text that starts with a short text the socket showed is still new.
+        Broadcast(teacher, 1, "[FINAL]Ja.");
+        Expect(() => Items().Length == 5);
+        c.HandlePolledTranscription("Helt ny tekst uden overlap. Ja det er rigtigt.");
+        Expect(() => Items().Length == 6);
+        Assert.Equal(new[] { "Tredje del.", "Fjerde del.", "Helt ny tekst uden overlap.", "Ja.", "Ja det er rigtigt." }, Items().Skip(1));
     }
 
     [Fact]

@@ -68,19 +68,24 @@ public class StudentTests : AppTest
     {
         var live = AddLecture(1, "Fysik", "", DateTime.UtcNow.AddMinutes(-5), ongoing: true);
         string teacher = LoginElsewhere(1);
+        server.ActivityTimeout = 1;
         OpenLecture(live);
         Assert.Equal("[LIVE] Venter på transskription...", LectureText()[0]);
         Expect(() => server.ActiveClass.ContainsValue(1));
         Broadcast(teacher, 1, "[FINAL]Velkommen til fysik. I dag taler vi om lys.");
         Expect(() => LectureText().Length == 3);
         Assert.Equal(new[] { "Velkommen til fysik.", "I dag taler vi om lys." }, LectureText().Skip(1));
+        // Quiet past the socket's activity timeout, the socket stays open.
+        Wait(3f);
+        Broadcast(teacher, 1, "[FINAL]Lys er hurtigt.");
+        Expect(() => LectureText().Length == 4);
 
         lock (server.Gate) { live.status = "completed"; live.end = DateTime.UtcNow; }
         Expect(() => !Connection.instance.isOngoing);
         AddLecture(1, "Næste time", "", DateTime.UtcNow, ongoing: true);
         Broadcast(teacher, 1, "[FINAL]Næste time.");
         Wait(1.5f);
-        Assert.Equal(3, LectureText().Length);
+        Assert.Equal(4, LectureText().Length);
     }
 
     [Fact]
@@ -113,17 +118,25 @@ public class StudentTests : AppTest
         Do("click TextItem(Clone)");
         Expect(() => Logged("Blocked copy of LIVE placeholder text"));
         Assert.Equal(" Første", GUIUtility.systemCopyBuffer);
+        // A click without a selection on the live text sends nothing either.
+        Wait(0.5f);
+        Do("select TextItem(Clone) 0 0");
+        Do("click TextItem(Clone)");
+        Wait(1f);
+        Assert.Equal(" Første", GUIUtility.systemCopyBuffer);
     }
 
     [Fact]
     public void Job16_17_GoogleDocsSignInCreatesADocumentThatSentencesAreAddedTo()
     {
-        OpenLecture(AddLecture(1, "Historie", "Første sætning. Anden sætning.", DateTime.UtcNow.AddHours(-1), ongoing: false));
+        OpenLecture(AddLecture(1, "Historie", "Første sætning\nmed to linjer. Anden sætning.", DateTime.UtcNow.AddHours(-1), ongoing: false));
         Do("click GoogleDocsButton");
+        // The app runs on while the browser signs in.
+        Assert.False(Logged("Received authorization code."));
         Expect(() => !string.IsNullOrEmpty(GoogleDocsOAuth.instance.documentId), 15f);
         Assert.False(Active("DocumentPanel"));
         Do("click TextItem(Clone)");
-        Expect(() => server.Documents[GoogleDocsOAuth.instance.documentId] == " Første sætning");
+        Expect(() => server.Documents[GoogleDocsOAuth.instance.documentId] == " Første sætning\nmed to linjer");
     }
 
     [Fact]

@@ -1,6 +1,6 @@
-// Stand-ins for Google: sign-in (/o/oauth2/auth redirects to redirect_uri with a code at once),
-// the token endpoint and tokeninfo; and a small working replacement of the Docs API
-// (/v1/documents create, get with end indexes, batchUpdate with insertText).
+// Stand-ins for Google: sign-in (/o/oauth2/auth redirects to redirect_uri with a code and the
+// state at once), the token endpoint and tokeninfo; and a small working replacement of the Docs
+// API (/v1/documents create, get with end indexes, batchUpdate with insertText).
 using System;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -19,7 +19,9 @@ namespace StubServer
                 string code = "code-" + Guid.NewGuid().ToString("N");
                 lock (s.Gate) s.GoogleCodes.Add(code);
                 string redirect = r.Query["redirect_uri"];
-                return Results.Redirect(redirect + (redirect.Contains('?') ? "&" : "?") + "code=" + Uri.EscapeDataString(code));
+                string state = r.Query["state"];
+                return Results.Redirect(redirect + (redirect.Contains('?') ? "&" : "?") + "code=" + Uri.EscapeDataString(code)
+                    + (state == null ? "" : "&state=" + Uri.EscapeDataString(state)));
             });
 
             app.MapPost("/token", async (HttpRequest r) =>

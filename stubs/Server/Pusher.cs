@@ -1,6 +1,7 @@
 // Replacement for the Pusher-style broadcasting server: the WebSocket at /app/{key} and the
 // private-channel signing at /broadcasting/auth. A broadcast to a class goes, as
-// unity.message.received, to every subscribed socket whose active class is that class.
+// unity.message.received, to every subscribed socket whose active class is that class. As a Pusher
+// server does, it drops a socket that sends nothing for twice the activity timeout.
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
@@ -19,7 +20,7 @@ namespace StubServer
 {
     public class Pusher
     {
-        class Client { public WebSocket socket; public string channel; public readonly SemaphoreSlim send = new(1, 1); }
+        class Client { public WebSocket socket; public string channel; public DateTime heard = DateTime.UtcNow; public readonly SemaphoreSlim send = new(1, 1); }
 
         readonly Store store;
         readonly ConcurrentDictionary<string, Client> clients = new();
@@ -53,7 +54,9 @@ namespace StubServer
                 string id = $"{Interlocked.Increment(ref next)}.{Random.Shared.Next(100000, 999999)}";
                 var client = new Client { socket = ws };
                 clients[id] = client;
-                await Send(client, new { @event = "pusher:connection_established", data = JsonSerializer.Serialize(new { socket_id = id, activity_timeout = 120 }) });
+                int timeout = store.ActivityTimeout;
+                await Send(client, new { @event = "pusher:connection_established", data = JsonSerializer.Serialize(new { socket_id = id, activity_timeout = timeout }) });
+                _ = DropWhenSilent(client, timeout);
                 try { await Receive(id, client); }
                 finally
                 {
@@ -71,6 +74,7 @@ namespace StubServer
                 WebSocketReceiveResult r;
                 try { r = await client.socket.ReceiveAsync(buffer, CancellationToken.None); }
                 catch (WebSocketException) { return; }
+                client.heard = DateTime.UtcNow;
                 if (r.MessageType == WebSocketMessageType.Close)
                 {
                     await client.socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
@@ -92,6 +96,15 @@ namespace StubServer
                     else await Send(client, new { @event = "pusher:error", data = JsonSerializer.Serialize(new { message = "Invalid signature", code = 4009 }) });
                 }
                 else if (ev == "pusher:unsubscribe" && (string)data?["channel"] == client.channel) client.channel = null;
+            }
+        }
+
+        static async Task DropWhenSilent(Client c, int timeout)
+        {
+            while (c.socket.State == WebSocketState.Open)
+            {
+                await Task.Delay(250);
+                if (DateTime.UtcNow - c.heard > TimeSpan.FromSeconds(2 * timeout)) c.socket.Abort();
             }
         }
 

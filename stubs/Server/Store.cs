@@ -25,6 +25,7 @@ namespace StubServer
     {
         public readonly object Gate = new();
         public string AppVersion, DownloadUrl;
+        public int ActivityTimeout = 120;                          // Pusher socket: seconds of silence allowed
         public List<SchoolRec> Schools = new();
         public List<UserRec> Users = new();
         public List<LectureRec> Lectures = new();

@@ -62,6 +62,7 @@ namespace UnityEngine
         }
 
         public static string dataPath => Path.Combine(AppContext.BaseDirectory, "Data");
+        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
 
         public static void Quit() => Engine.Quit();
 
@@ -299,6 +300,8 @@ namespace UnityEngine
             recording[deviceName ?? ""] = (clip, Time.realtimeSinceStartup);
             return clip;
         }
+
+        public static void End(string deviceName) => recording.Remove(deviceName ?? "");
 
         public static bool IsRecording(string deviceName) => recording.ContainsKey(deviceName ?? "") && list.Contains(deviceName);
 
