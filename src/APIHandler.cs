@@ -100,7 +100,7 @@ public class APIHandler : MonoBehaviour
     private bool isLoginRequestInProgress = false;
     IEnumerator GetSchool()
     {
-        string url = $"{Service.baseUri}schools";
+        string url = $"{Service.baseUri}{Service.schools}";
         Debug.Log("get class url = " + url);
         UnityWebRequest request = UnityWebRequest.Get(url);
         yield return request.SendWebRequest();
@@ -184,7 +184,7 @@ public class APIHandler : MonoBehaviour
     public Transform parents;
     IEnumerator GetClass(System.Action onComplete)
     {
-        string url = $"{Service.baseUri}lectures/teacher/classes?user_id={loginResponse.user.id}&t={System.DateTime.UtcNow.Ticks}";
+        string url = $"{Service.baseUri}{Service.updateClassess}?user_id={loginResponse.user.id}&t={System.DateTime.UtcNow.Ticks}";
         Debug.Log($"Requesting classes from: {url}");
         UnityWebRequest request = UnityWebRequest.Get(url);
         request.SetRequestHeader("Content-Type", "application/json");
@@ -532,7 +532,7 @@ public class APIHandler : MonoBehaviour
                 PlayerPrefs.DeleteKey("RememberedPassword");
                 PlayerPrefs.DeleteKey("RememberMeFlag");
             }
-            string url = Service.baseUri + "login";
+            string url = Service.baseUri + Service.login;
 
             Debug.Log("url is" + url);
             LoginUserForceFully loginObj = new LoginUserForceFully(email, password,true);
@@ -605,7 +605,7 @@ public class APIHandler : MonoBehaviour
                 PlayerPrefs.DeleteKey("RememberedPassword");
                 PlayerPrefs.DeleteKey("RememberMeFlag");
             }
-            string url = Service.baseUri + "login";
+            string url = Service.baseUri + Service.login;
 
             Debug.Log("url is" + url);
             LoginUser loginObj = new LoginUser(email, password);
@@ -795,7 +795,7 @@ public class APIHandler : MonoBehaviour
         }
 
         Debug.Log("[Auth] SilentReLogin: Attempting silent re-authentication...");
-        string apiUrl = Service.baseUri + "login";
+        string apiUrl = Service.baseUri + Service.login;
         LoginUser loginObj = new LoginUser(email, password);
         string json = loginObj.ToJson();
 
@@ -914,7 +914,7 @@ public class APIHandler : MonoBehaviour
 
 
             
-            string url = Service.baseUri + "register";
+            string url = Service.baseUri + Service.register;
             Debug.Log("url is" + url);
             using (UnityWebRequest request = new UnityWebRequest(url, "POST"))
             {
@@ -985,7 +985,7 @@ public class APIHandler : MonoBehaviour
 
 
             
-            string url = Service.baseUri + "register";
+            string url = Service.baseUri + Service.register;
             Debug.Log("url is" + url);
             using (UnityWebRequest request = new UnityWebRequest(url, "POST"))
             {
@@ -1043,7 +1043,7 @@ public class APIHandler : MonoBehaviour
 
 
             
-            string url = Service.baseUri + "forget-password";
+            string url = Service.baseUri + Service.forgotPassword;
 
            
             Debug.Log("url is" + url + json);
@@ -1095,7 +1095,7 @@ public class APIHandler : MonoBehaviour
 
     IEnumerator SubmitEditClasses()
     {
-        string url = Service.baseUri + "lectures/teacher/classes";
+        string url = Service.baseUri + Service.updateClassess;
         Debug.Log($"Updating classes at: {url}");
 
         
@@ -1154,7 +1154,7 @@ public class APIHandler : MonoBehaviour
 
     IEnumerator EditLecture()
     {
-        string url = Service.baseUri + $"lectures/{lectureID}/description";
+        string url = Service.baseUri + $"lectures/{lectureID}{Service.updateLecture}";
         Debug.Log($"Updating lecture at: {url}");
         string cleanedText = System.Text.RegularExpressions.Regex.Replace(it.text, @"<color=.*?>|</color>", "");
         cleanedText = System.Text.RegularExpressions.Regex.Replace(cleanedText, @"\r\n|\r|\n", " ").Trim();
@@ -1214,7 +1214,7 @@ public class APIHandler : MonoBehaviour
     public IEnumerator StartLecture(string jsonData, AzureSpeechToText azureSpeechToText)
     {
         Debug.Log("start lecture" + jsonData);
-        string url = Service.baseUri + "lectures/start";
+        string url = Service.baseUri + Service.start_lecture;
 
         using (UnityWebRequest request = new UnityWebRequest(url, "POST"))
         {
@@ -1354,7 +1354,7 @@ public class APIHandler : MonoBehaviour
         int userId = loginResponse.user.id;
 
         string jsonBody = "{\"title\":\"" + className_val + "\",\"class_id\":" + classId + ",\"user_id\":" + userId + "}";
-        string url = Service.baseUri + "lectures/start";
+        string url = Service.baseUri + Service.start_lecture;
         using (UnityWebRequest req = new UnityWebRequest(url, "POST"))
         {
             byte[] bodyRaw = new UTF8Encoding().GetBytes(jsonBody);
@@ -1403,7 +1403,7 @@ public class APIHandler : MonoBehaviour
         else
         {
             var data = new MessageData{ message = msg, class_id = instance.loginResponse.user.school_data.classes[instance.className.value].id};
-            string url = Service.baseUri + "broadcast/to-class";
+            string url = Service.baseUri + Service.message;
             
                 string json = JsonUtility.ToJson(data);
                 
@@ -1458,7 +1458,7 @@ public class APIHandler : MonoBehaviour
     public IEnumerator SaveToServer(int classID, string titleName, string descreption)
     {
         MessageDataSave dataObject = new MessageDataSave(titleName, classID,loginResponse.user.id, descreption);
-        string url = Service.baseUri + "lectures/stop";
+        string url = Service.baseUri + Service.save_lecture;
             string json = JsonUtility.ToJson(dataObject);
             Debug.Log("url is" + url + json);
             using (UnityWebRequest request = new UnityWebRequest(url, "POST"))
@@ -1493,7 +1493,7 @@ public class APIHandler : MonoBehaviour
             yield break;
         }
         MessageDataSave dataObject = new MessageDataSave(titleName, classID, userID, descreption);
-        string url = Service.baseUri + "lectures/stop";
+        string url = Service.baseUri + Service.save_lecture;
         string json = JsonUtility.ToJson(dataObject);
         Debug.Log("url is" + url + json);
         using (UnityWebRequest request = new UnityWebRequest(url, "POST"))
@@ -1532,7 +1532,7 @@ public class APIHandler : MonoBehaviour
     {
         if (string.IsNullOrEmpty(lectureID) || string.IsNullOrEmpty(description)) yield break;
 
-        string url = Service.baseUri + $"lectures/{lectureID}/description";
+        string url = Service.baseUri + $"lectures/{lectureID}{Service.updateLecture}";
         UpdateJson user = new UpdateJson(loginResponse.user.id, description);
         string json = user.ToJson();
         var body = new UTF8Encoding().GetBytes(json);

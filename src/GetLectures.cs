@@ -118,7 +118,7 @@ public class GetLectures : MonoBehaviour
     IEnumerator GetLecturesFromServer()
     {
         isRequestRunning = true;
-        string endpoint = (role == "teacher") ? "lectures/teacher" : "lectures/student";
+        string endpoint = (role == "teacher") ? Service.get_lecture : Service.get_lectureStudent;
         // The role decides the endpoint; any value other than "teacher" is treated as a student.
         string url = "https://lecture-api.example/api/" + endpoint + "?user_id=" + UnityWebRequest.EscapeURL(userId);
 
