@@ -1035,9 +1035,9 @@ public class APIHandler : MonoBehaviour
         {
             forgettPasswordButton.interactable = false;
             errorMessage.SetActive(true);
-            ForgotPassword user = new ForgotPassword(foregtEmailField.text);
+            ForgotPassword forgotPassword = new ForgotPassword(foregtEmailField.text);
 
-            string json = user.ToJson();
+            string json = forgotPassword.ToJson();
 
 
 
@@ -1103,9 +1103,9 @@ public class APIHandler : MonoBehaviour
         int[] classList = GetSelectedClassesTeacherArray();
         string pastToken = loginResponse.token;
 
-        UpdateClass user = new UpdateClass(loginResponse.user.id,classList);
+        UpdateClass classUpdate = new UpdateClass(loginResponse.user.id,classList);
 
-        string json = user.ToJson();
+        string json = classUpdate.ToJson();
 
         var body = new UTF8Encoding().GetBytes(json);
         Debug.Log("json is " + json);
@@ -1158,9 +1158,9 @@ public class APIHandler : MonoBehaviour
         Debug.Log($"Updating lecture at: {url}");
         string cleanedText = System.Text.RegularExpressions.Regex.Replace(it.text, @"<color=.*?>|</color>", "");
         cleanedText = System.Text.RegularExpressions.Regex.Replace(cleanedText, @"\r\n|\r|\n", " ").Trim();
-        UpdateJson user = new UpdateJson(loginResponse.user.id, cleanedText);
+        UpdateJson descriptionUpdate = new UpdateJson(loginResponse.user.id, cleanedText);
 
-        string json = user.ToJson();
+        string json = descriptionUpdate.ToJson();
 
         var body = new UTF8Encoding().GetBytes(json);
         Debug.Log("json is " + json);
@@ -1533,8 +1533,8 @@ public class APIHandler : MonoBehaviour
         if (string.IsNullOrEmpty(lectureID) || string.IsNullOrEmpty(description)) yield break;
 
         string url = Service.baseUri + $"lectures/{lectureID}{Service.updateLecture}";
-        UpdateJson user = new UpdateJson(loginResponse.user.id, description);
-        string json = user.ToJson();
+        UpdateJson descriptionUpdate = new UpdateJson(loginResponse.user.id, description);
+        string json = descriptionUpdate.ToJson();
         var body = new UTF8Encoding().GetBytes(json);
 
         using (UnityWebRequest request = new UnityWebRequest(url, "PUT"))

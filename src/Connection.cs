@@ -85,10 +85,10 @@ public class Connection : MonoBehaviour
         public string teacher_id;
         public string message;
 
-        public MessageData(string t, string m)
+        public MessageData(string teacherId, string message)
         {
-            teacher_id = t;
-            message = m;
+            teacher_id = teacherId;
+            this.message = message;
         }
     }
 
@@ -745,7 +745,7 @@ private async Task ConnectWebSocket()
         // succeeds with the new signature.
         isSubscribedSuccessfully = false;  // Reset subscription flag when starting new auth
 
-        string author_endPoint = "https://api.classroom.example/broadcasting/auth";
+        string authEndpoint = "https://api.classroom.example/broadcasting/auth";
 
         var data = new
         {
@@ -754,7 +754,7 @@ private async Task ConnectWebSocket()
         };
         string bodyRaw = JsonConvert.SerializeObject(data);
         Debug.Log("bodyRaw" + bodyRaw);
-        using var request = new UnityWebRequest(author_endPoint, "POST")
+        using var request = new UnityWebRequest(authEndpoint, "POST")
         {
             uploadHandler = new UploadHandlerRaw(System.Text.Encoding.UTF8.GetBytes(bodyRaw)),
             downloadHandler = new DownloadHandlerBuffer()
@@ -966,10 +966,10 @@ private async Task ConnectWebSocket()
             yield break;  // graceful exit
         }
 
-        string get_api_url = "https://api.classroom.example/api/active-class";
+        string delete_api_url = "https://api.classroom.example/api/active-class";
 
-        get_api_url += "?socket_id=" + socketId;
-        using (UnityWebRequest req = UnityWebRequest.Delete(get_api_url))
+        delete_api_url += "?socket_id=" + socketId;
+        using (UnityWebRequest req = UnityWebRequest.Delete(delete_api_url))
         {
             req.downloadHandler = new DownloadHandlerBuffer();
             req.SetRequestHeader("Content-Type", "application/json");

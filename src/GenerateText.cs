@@ -50,8 +50,8 @@ public class GenerateText : MonoBehaviour
         // Waits 100 ms before reading the parent's sizeDelta so the value can include the newly
         // added block.
         await Task.Delay(100);
-        RectTransform transform = parent.GetComponent<RectTransform>();
-        transform.anchoredPosition = new Vector2(0, transform.sizeDelta.y);
+        RectTransform parentRect = parent.GetComponent<RectTransform>();
+        parentRect.anchoredPosition = new Vector2(0, parentRect.sizeDelta.y);
     }
 
     private string jsonPath;

@@ -90,18 +90,18 @@ public class InputFieldSelectionTest : MonoBehaviour
         // Double-click path: read the word directly from the selection indices.
         if (isDoubleClick && selectionStart != selectionEnd)
         {
-            int ddWordStart = Mathf.Min(selectionStart, selectionEnd);
-            int ddWordEnd = Mathf.Max(selectionStart, selectionEnd);
-            if (ddWordEnd <= capturedText.Length)
+            int wordStart = Mathf.Min(selectionStart, selectionEnd);
+            int wordEnd = Mathf.Max(selectionStart, selectionEnd);
+            if (wordEnd <= capturedText.Length)
             {
-                string ddWord = capturedText.Substring(ddWordStart, ddWordEnd - ddWordStart).Trim();
-                if (!string.IsNullOrEmpty(ddWord))
+                string word = capturedText.Substring(wordStart, wordEnd - wordStart).Trim();
+                if (!string.IsNullOrEmpty(word))
                 {
-                    Debug.Log($"[Integration] Double-click word: \"{ddWord}\"");
-                    testElevenLabsUI.selectedText = ddWord;
+                    Debug.Log($"[Integration] Double-click word: \"{word}\"");
+                    testElevenLabsUI.selectedText = word;
                     testElevenLabsUI.speekPannel.SetActive(true);
                     testElevenLabsUI.tryAgainButton.gameObject.SetActive(false);
-                    testElevenLabsUI.perviousText = ddWord;
+                    testElevenLabsUI.perviousText = word;
                     testElevenLabsUI.suggestionPopup.SetActive(true);
                     testElevenLabsUI.suggestionPopup.transform.position =
                         new Vector2(Input.mousePosition.x, Input.mousePosition.y);
@@ -109,15 +109,15 @@ public class InputFieldSelectionTest : MonoBehaviour
                     switch (CheckAvailableDoc.availableEditor)
                     {
                         case AvailableDocumentEditor.OneNote:
-                            SmartWordManager.InsertTextAtCaret(ddWord);
+                            SmartWordManager.InsertTextAtCaret(word);
                             break;
                         case AvailableDocumentEditor.GoogleDocs:
-                            GoogleDocsOAuth.instance.AddTextToPage(" " + ddWord);
+                            GoogleDocsOAuth.instance.AddTextToPage(" " + word);
                             break;
                         case AvailableDocumentEditor.MicrosoftWord:
                         case AvailableDocumentEditor.PDF:
                         case AvailableDocumentEditor.PowerPoint:
-                            PasteService.Insert(ddWord, true);
+                            PasteService.Insert(word, true);
                             break;
                         default:
                             Debug.LogWarning("[Integration] No document editor selected.");

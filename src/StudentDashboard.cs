@@ -184,7 +184,7 @@ public class StudentDashboard : MonoBehaviour
         Transform parent = GetDayParent(day);
         if (parent == null || lectureItemPrefab == null) return;
 
-        GameObject instance = Instantiate(lectureItemPrefab, parent);
+        GameObject item = Instantiate(lectureItemPrefab, parent);
         // Parse rather than TryParse is fine here since only lectures whose start_date already
         // parsed reach this point.
         System.DateTime start = System.DateTime.Parse(lecture.start_date).ToLocalTime();
@@ -193,10 +193,10 @@ public class StudentDashboard : MonoBehaviour
         if (lecture.status == "ongoing")
         {
             // Ongoing cards are moved to the top of their column, ahead of the time-sorted order.
-            instance.transform.SetAsFirstSibling();
+            item.transform.SetAsFirstSibling();
         }
 
-        SetupLectureItemUI(instance, lecture, start, now);
+        SetupLectureItemUI(item, lecture, start, now);
     }
 
     void SetupLectureItemUI(GameObject item, LectureData lecture, System.DateTime start, System.DateTime now)
