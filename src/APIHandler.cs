@@ -1237,7 +1237,7 @@ public class APIHandler : MonoBehaviour
                     StartLectureResponse startResponse = JsonUtility.FromJson<StartLectureResponse>(request.downloadHandler.text);
                     if (startResponse != null && startResponse.lecture != null)
                     {
-                        lectureID = startResponse.lecture.id.ToString() ?? "";
+                        lectureID = startResponse.lecture.id.ToString();
                         Debug.Log($"[Lecture] Captured lecture ID: {lectureID}");
                     }
                 }
@@ -1374,7 +1374,7 @@ public class APIHandler : MonoBehaviour
                     StartLectureResponse startResponse = JsonUtility.FromJson<StartLectureResponse>(req.downloadHandler.text);
                     if (startResponse != null && startResponse.lecture != null)
                     {
-                        lectureID = startResponse.lecture.id.ToString() ?? "";
+                        lectureID = startResponse.lecture.id.ToString();
                         Debug.Log($"[Lecture] ✅ Auto-restarted lecture. New ID: {lectureID}");
                     }
                 }

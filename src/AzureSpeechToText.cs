@@ -340,10 +340,10 @@ public class AzureSpeechToText : MonoBehaviour
                 // Use Unity's Microphone.Start with exact device name to bypass ERROR_BAD_COMMAND
                 Debug.Log("[Transcription] Using Unity microphone capture: " + selectedMic);
 
-                uint SAMPLE_RATE = 16000;
+                int SAMPLE_RATE = 16000;
                 // This captures into a looping 10-second clip at 16 kHz, which is 160000 samples
                 // per channel. StreamMicToAzure reads it as a ring buffer.
-                micClip = Microphone.Start(selectedMic, true, 10, (int)SAMPLE_RATE);
+                micClip = Microphone.Start(selectedMic, true, 10, SAMPLE_RATE);
                 _captureMic = selectedMic;
                 _captureClip = micClip;
 

@@ -142,8 +142,7 @@ public class DeepgramTranscription : MonoBehaviour
     {
         if (ws.State == WebSocketState.Open)
         {
-            // The sample rate here must match SAMPLE_RATE passed to Microphone.Start.
-            string startRequest = "{ \"language\": \"en-US\", \"encoding\": \"linear16\", \"sample_rate\": 16000 }";
+            string startRequest = $"{{ \"language\": \"en-US\", \"encoding\": \"linear16\", \"sample_rate\": {SAMPLE_RATE} }}";
             ws.SendText(startRequest);
         }
     }

@@ -170,7 +170,7 @@ public class InputFieldSelectionTest : MonoBehaviour
             }
 
             testElevenLabsUI.suggestionPopup.SetActive(true);
-            testElevenLabsUI.suggestionPopup.transform.position = new Vector2(Input.mousePosition.x + 0, Input.mousePosition.y - 0);
+            testElevenLabsUI.suggestionPopup.transform.position = new Vector2(Input.mousePosition.x, Input.mousePosition.y);
 
             switch (CheckAvailableDoc.availableEditor)
             {
